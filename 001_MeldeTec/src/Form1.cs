@@ -1,0 +1,182 @@
+using System;
+using System.Drawing;
+using System.Windows.Forms;
+
+namespace MeldeTec
+{
+    /// <summary>
+    /// The main window: the device list that DeviceClass.Refresh builds, the log that Debug writes
+    /// to, and the buttons.
+    /// </summary>
+    public class Form1 : Form
+    {
+        private const int WM_DEVICECHANGE = 0x0219;
+        private const int DBT_DEVICEARRIVAL = 0x8000;
+        private const int DBT_DEVICEREMOVECOMPLETE = 0x8004;
+
+        public ListView lvPrinter;
+        private TextBox tbLog;
+        private CheckBox cbShowVpnt;
+        private FlowLayoutPanel pnButtons;
+        private DeviceClass m_device = new DeviceClass();
+        private bool m_loaded;
+
+        /// <summary>
+        /// Raised when Windows reports that a device arrived or was removed (WM_DEVICECHANGE).
+        /// </summary>
+        public event EventHandler OnUsbAdded;
+        public event EventHandler OnUsbRemoved;
+
+        public Form1()
+        {
+            // The texts are read by InitializeComponent, so the language is picked first.
+            UI.Init();
+            InitializeComponent();
+        }
+
+        public DeviceClass GetDevice()
+        {
+            return m_device;
+        }
+
+        private void InitializeComponent()
+        {
+            lvPrinter = new ListView();
+            tbLog = new TextBox();
+            cbShowVpnt = new CheckBox();
+            pnButtons = new FlowLayoutPanel();
+            SuspendLayout();
+
+            lvPrinter.Dock = DockStyle.Fill;
+            lvPrinter.View = View.LargeIcon;
+            lvPrinter.MultiSelect = false;
+            lvPrinter.HideSelection = false;
+
+            tbLog.Dock = DockStyle.Bottom;
+            tbLog.Multiline = true;
+            tbLog.ReadOnly = true;
+            tbLog.ScrollBars = ScrollBars.Vertical;
+            tbLog.Height = 120;
+
+            pnButtons.Dock = DockStyle.Right;
+            pnButtons.FlowDirection = FlowDirection.TopDown;
+            pnButtons.Width = 150;
+
+            cbShowVpnt.Text = UI.ChkBoxShowVpnt;
+            cbShowVpnt.Checked = true;
+            cbShowVpnt.AutoSize = true;
+            cbShowVpnt.CheckedChanged += delegate { ShowDevices(); };
+            pnButtons.Controls.Add(cbShowVpnt);
+            AddButton(UI.ButtonRefresh, delegate { RefreshDevices(); });
+            AddButton(UI.ButtonExit, btExit_Click);
+
+            ClientSize = new Size(760, 480);
+            Controls.Add(lvPrinter);
+            Controls.Add(pnButtons);
+            Controls.Add(tbLog);
+            Text = UI.ProgramName + " " + UI.ProgramVersion;
+            StartPosition = FormStartPosition.CenterScreen;
+            Load += Form1_Load;
+            FormClosed += Form1_FormClosed;
+            ResumeLayout(false);
+        }
+
+        private Button AddButton(string text, EventHandler click)
+        {
+            Button bt = new Button();
+            bt.Text = text;
+            bt.Size = new Size(130, 44);
+            bt.Click += click;
+            pnButtons.Controls.Add(bt);
+            return bt;
+        }
+
+        private void Form1_Load(object sender, EventArgs e)
+        {
+            // The image size is fixed before PrintImage.Init adds the images.
+            PrintImage.Images.ImageSize = new Size(64, 64);
+            PrintImage.Images.ColorDepth = ColorDepth.Depth32Bit;
+            PrintImage.Init();
+            lvPrinter.LargeImageList = PrintImage.Images;
+            Debug.Init(tbLog);
+            m_loaded = DeviceClass.LoadDll();
+            if (m_loaded)
+                RefreshDevices();
+            else
+                Debug.ShowLog("LoadDll failed");
+        }
+
+        private void Form1_FormClosed(object sender, FormClosedEventArgs e)
+        {
+            DeviceClass.UnloadDll();
+            Debug.Deinit();
+        }
+
+        private void btExit_Click(object sender, EventArgs e)
+        {
+            if (MessageBox.Show(UI.AskExit, UI.MessageQuestion, MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
+                Close();
+        }
+
+        /// <summary>
+        /// Rebuilds the device state and the list.
+        /// </summary>
+        public void RefreshDevices()
+        {
+            if (!m_loaded)
+                return;
+            m_device.Refresh();
+            ShowDevices();
+        }
+
+        /// <summary>
+        /// One item per DeviceInfo, its Tag the DeviceInfo. Windows printers show their printer
+        /// name, virtual devices their model and port, a share device its share; offline devices
+        /// take the faded "_OL" image.
+        /// </summary>
+        private void ShowDevices()
+        {
+            lvPrinter.BeginUpdate();
+            lvPrinter.Items.Clear();
+            foreach (DeviceInfo dev in m_device.DeviceInfo)
+            {
+                if (dev.Mode == DeviceMode.VirtualDevice && !cbShowVpnt.Checked)
+                    continue;
+                string text;
+                string image;
+                if (dev.Mode == DeviceMode.WindowsPrinter)
+                    text = dev.PrinterName;
+                else if (dev.ClientMode)
+                    text = dev.PortName + "\n" + UI.SharePrinterWith + dev.SharePort;
+                else
+                    text = dev.ModelName + "\n" + dev.PortName;
+                if (dev.ClientMode)
+                    image = DeviceModel.SHARE.ToString();
+                else
+                    image = dev.Model.ToString() + (dev.online ? "" : "_OL");
+                lvPrinter.Items.Add(text, image).Tag = dev;
+            }
+            lvPrinter.EndUpdate();
+        }
+
+        protected override void WndProc(ref Message m)
+        {
+            if (m.Msg == WM_DEVICECHANGE)
+            {
+                int change = m.WParam.ToInt32();
+                EventHandler handler = null;
+                if (change == DBT_DEVICEARRIVAL)
+                    handler = OnUsbAdded;
+                else if (change == DBT_DEVICEREMOVECOMPLETE)
+                    handler = OnUsbRemoved;
+                if (change == DBT_DEVICEARRIVAL || change == DBT_DEVICEREMOVECOMPLETE)
+                {
+                    if (handler != null)
+                        handler(this, EventArgs.Empty);
+                    RefreshDevices();
+                }
+            }
+            base.WndProc(ref m);
+        }
+    }
+}
