@@ -1,0 +1,149 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using Microsoft.Win32;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace MeldeTec.Tests
+{
+    /// <summary>
+    /// The world of a test: the vPrintTools stand-in's state folder (VPRINTTOOLS_STATE), Mono's
+    /// registry store (MONO_REGISTRY_PATH), both set by run-tests.sh, and the main window.
+    /// </summary>
+    internal static class Env
+    {
+        public const string RootKey = @"SYSTEM\CurrentControlSet\Enum\ROOT";
+        public static readonly string State = Environment.GetEnvironmentVariable("VPRINTTOOLS_STATE");
+
+        /// <summary>
+        /// Runs once, as Assembly.GetEntryAssembly(): LoadDll finds the driver folder from the
+        /// entry assembly's folder, and this one lies in out/tests beside out/bin.
+        /// </summary>
+        private static void Main()
+        {
+        }
+
+        static Env()
+        {
+            if (Assembly.GetEntryAssembly() == null)
+                AppDomain.CurrentDomain.ExecuteAssembly(typeof(Env).Assembly.Location);
+        }
+
+        /// <summary>
+        /// No devices anywhere: empty stand-in state, no virtual devices in the registry.
+        /// </summary>
+        public static void Reset()
+        {
+            foreach (string file in Directory.GetFiles(State))
+                File.Delete(file);
+            Registry.LocalMachine.DeleteSubKeyTree(RootKey, false);
+        }
+
+        public static void Write(string file, params string[] lines)
+        {
+            File.WriteAllLines(Path.Combine(State, file), lines);
+        }
+
+        public static string[] Read(string file)
+        {
+            string path = Path.Combine(State, file);
+            return File.Exists(path) ? File.ReadAllLines(path) : new string[0];
+        }
+
+        /// <summary>
+        /// A virtual device ROOT\PORTS\key on port, with Device Parameters name/value pairs.
+        /// </summary>
+        public static void AddDevice(string key, string port, params string[] values)
+        {
+            using (RegistryKey k = Registry.LocalMachine.CreateSubKey(RootKey + @"\PORTS\" + key))
+            {
+                k.SetValue("HardwareID", new[] { @"UMDF\vPrinter" }, RegistryValueKind.MultiString);
+                using (RegistryKey p = k.CreateSubKey("Device Parameters"))
+                {
+                    p.SetValue("PortName", port);
+                    for (int i = 0; i < values.Length; i += 2)
+                        p.SetValue(values[i], values[i + 1]);
+                }
+            }
+        }
+
+        public static string Usb(string serial, string model = "PP7C", string location = "Port_#0001.Hub_#0001")
+        {
+            return location + "\tMFG:QUANOTRA;CMD:ESC;MDL:" + model + ";CLS:PRINTER;SER:" + serial + ";\tUSB\\VID_1234&PID_5678\\" + serial;
+        }
+
+        public static T Start<T>() where T : Form1, new()
+        {
+            T form = new T();
+            form.Show();
+            Application.DoEvents();
+            return form;
+        }
+
+        public static Form1 Start()
+        {
+            return Start<Form1>();
+        }
+
+        public static string[] Items(Form1 form)
+        {
+            return form.lvPrinter.Items.Cast<ListViewItem>().Select(i => i.Text + "|" + i.ImageKey).ToArray();
+        }
+
+        public static T Find<T>(Control parent, string text = null) where T : Control
+        {
+            foreach (Control c in parent.Controls)
+            {
+                if (c is T && (text == null || c.Text == text))
+                    return (T)c;
+                T inner = Find<T>(c, text);
+                if (inner != null)
+                    return inner;
+            }
+            return null;
+        }
+
+        public static void Click(Control parent, string caption)
+        {
+            Find<Button>(parent, caption).PerformClick();
+        }
+
+        /// <summary>
+        /// Runs action, answering each message box it shows with answer, and returns their texts.
+        /// </summary>
+        public static List<string> Answer(DialogResult answer, Action action)
+        {
+            List<string> texts = new List<string>();
+            FieldInfo text = typeof(MessageBox).GetNestedType("MessageBoxForm", BindingFlags.NonPublic)
+                .GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
+            Timer timer = new Timer();
+            timer.Interval = 50;
+            timer.Tick += delegate
+            {
+                foreach (Form f in Application.OpenForms.Cast<Form>().ToArray())
+                {
+                    if (f.GetType() == text.DeclaringType && f.Visible)
+                    {
+                        texts.Add((string)text.GetValue(f));
+                        f.DialogResult = answer;
+                    }
+                }
+            };
+            timer.Start();
+            try
+            {
+                action();
+            }
+            finally
+            {
+                timer.Dispose();
+            }
+            return texts;
+        }
+    }
+}
