@@ -67,6 +67,8 @@ namespace MeldeTec
             cbShowVpnt.AutoSize = true;
             cbShowVpnt.CheckedChanged += delegate { ShowDevices(); };
             pnButtons.Controls.Add(cbShowVpnt);
+            AddButton(UI.ButtonAddWinPrinter, delegate { ShowAddDialog(DeviceMode.WindowsPrinter); });
+            AddButton(UI.ButtonAddVirtualPrinter, delegate { ShowAddDialog(DeviceMode.VirtualDevice); });
             AddButton(UI.ButtonRefresh, delegate { RefreshDevices(); });
             AddButton(UI.ButtonExit, btExit_Click);
 
@@ -116,6 +118,12 @@ namespace MeldeTec
         {
             if (MessageBox.Show(UI.AskExit, UI.MessageQuestion, MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
                 Close();
+        }
+
+        private void ShowAddDialog(DeviceMode mode)
+        {
+            using (AddDeviceForm dialog = new AddDeviceForm(this, mode))
+                dialog.ShowDialog(this);
         }
 
         /// <summary>

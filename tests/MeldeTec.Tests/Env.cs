@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -114,36 +115,100 @@ namespace MeldeTec.Tests
         }
 
         /// <summary>
-        /// Runs action, answering each message box it shows with answer, and returns their texts.
+        /// Runs start, which opens modal windows, and on their window loop does the steps in turn,
+        /// each retried until it returns true. Each message box is answered with answer; their
+        /// texts come back. After 30 s the modal windows are closed and the test fails.
         /// </summary>
-        public static List<string> Answer(DialogResult answer, Action action)
+        public static List<string> Drive(DialogResult answer, Action start, params Func<bool>[] steps)
         {
             List<string> texts = new List<string>();
             FieldInfo text = typeof(MessageBox).GetNestedType("MessageBoxForm", BindingFlags.NonPublic)
                 .GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
-            Timer timer = new Timer();
-            timer.Interval = 50;
-            timer.Tick += delegate
+            int next = 0;
+            DateTime end = DateTime.Now.AddSeconds(30);
+            // Mono does not re-enter a timer that is still in its Tick, so the message boxes that
+            // a step opens are answered by a timer of their own.
+            Timer answering = new Timer(), stepping = new Timer();
+            answering.Interval = stepping.Interval = 50;
+            answering.Tick += delegate
             {
-                foreach (Form f in Application.OpenForms.Cast<Form>().ToArray())
+                Form[] open = Application.OpenForms.Cast<Form>().Where(f => f.Visible && f.Modal).ToArray();
+                Form box = open.FirstOrDefault(f => f.GetType() == text.DeclaringType);
+                if (box != null)
                 {
-                    if (f.GetType() == text.DeclaringType && f.Visible)
-                    {
-                        texts.Add((string)text.GetValue(f));
-                        f.DialogResult = answer;
-                    }
+                    texts.Add((string)text.GetValue(box));
+                    box.DialogResult = answer;
+                }
+                else if (DateTime.Now > end)
+                {
+                    foreach (Form f in open)
+                        f.Close();
                 }
             };
-            timer.Start();
+            stepping.Tick += delegate
+            {
+                if (next < steps.Length && DateTime.Now < end && steps[next]())
+                    next++;
+            };
+            answering.Start();
+            stepping.Start();
             try
             {
-                action();
+                start();
             }
             finally
             {
-                timer.Dispose();
+                answering.Dispose();
+                stepping.Dispose();
             }
+            Assert.Equal(steps.Length, next);
             return texts;
+        }
+
+        public static T Open<T>() where T : Form
+        {
+            return Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible);
+        }
+
+        /// <summary>
+        /// Selects the list item labelled text, once it is there.
+        /// </summary>
+        public static bool Select(Form form, string text)
+        {
+            ListViewItem item = Find<ListView>(form).Items.Cast<ListViewItem>().FirstOrDefault(i => i.Text == text);
+            if (item != null)
+                item.Selected = true;
+            return item != null;
+        }
+
+        /// <summary>
+        /// The network printer stand-in on ip, until disposed.
+        /// </summary>
+        public static IDisposable NetPrinter(string model, string ip = "127.0.0.1", params string[] more)
+        {
+            string script = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "stubs", "netprinter.py");
+            ProcessStartInfo info = new ProcessStartInfo("python3", string.Join(" ", new[] { script, "--model", model, "--ip", ip }.Concat(more)));
+            info.UseShellExecute = false;
+            info.RedirectStandardOutput = true;
+            Process process = Process.Start(info);
+            Assert.Equal("listening", process.StandardOutput.ReadLine());
+            return new Stopper(process);
+        }
+
+        private class Stopper : IDisposable
+        {
+            private readonly Process m_process;
+
+            public Stopper(Process process)
+            {
+                m_process = process;
+            }
+
+            public void Dispose()
+            {
+                m_process.Kill();
+                m_process.WaitForExit();
+            }
         }
     }
 }

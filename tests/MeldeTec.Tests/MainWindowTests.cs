@@ -73,9 +73,9 @@ namespace MeldeTec.Tests
         public void ExitAsksFirst()
         {
             Form1 form = Env.Start();
-            Assert.Equal(new[] { UI.AskExit }, Env.Answer(DialogResult.No, () => Env.Click(form, UI.ButtonExit)));
+            Assert.Equal(new[] { UI.AskExit }, Env.Drive(DialogResult.No, () => Env.Click(form, UI.ButtonExit)));
             Assert.False(form.IsDisposed);
-            Env.Answer(DialogResult.Yes, () => Env.Click(form, UI.ButtonExit));
+            Env.Drive(DialogResult.Yes, () => Env.Click(form, UI.ButtonExit));
             Assert.True(form.IsDisposed);
         }
 

@@ -1,0 +1,211 @@
+using System;
+using System.Drawing;
+using System.Net;
+using System.Runtime.InteropServices;
+using System.Windows.Forms;
+using Microsoft.Win32;
+
+namespace MeldeTec
+{
+    /// <summary>
+    /// The add dialog. FindDevice fills its list in the dialog's mode while it is open; Add
+    /// installs the selected device, or with none selected the printer at the IP typed in, as a
+    /// Windows printer (WindowsPrinter) or as a virtual device (VirtualDevice).
+    /// </summary>
+    public class AddDeviceForm : Form
+    {
+        private Form1 m_main;
+        private DeviceMode m_mode;
+        private FindDevice m_find;
+        private LogClass m_log = new LogClass();
+        private ListView lvFound;
+        private IpInputBox ipInput;
+        private TextBox tbLog;
+        private FlowLayoutPanel pnButtons;
+
+        public AddDeviceForm(Form1 main, DeviceMode mode)
+        {
+            m_main = main;
+            m_mode = mode;
+            InitializeComponent();
+            m_log.SetTextBox(tbLog);
+        }
+
+        private void InitializeComponent()
+        {
+            lvFound = new ListView();
+            ipInput = new IpInputBox("");
+            tbLog = new TextBox();
+            pnButtons = new FlowLayoutPanel();
+            SuspendLayout();
+
+            lvFound.Dock = DockStyle.Fill;
+            lvFound.View = View.LargeIcon;
+            lvFound.MultiSelect = false;
+            lvFound.HideSelection = false;
+
+            tbLog.Dock = DockStyle.Bottom;
+            tbLog.Multiline = true;
+            tbLog.ReadOnly = true;
+            tbLog.ScrollBars = ScrollBars.Vertical;
+            tbLog.Height = 90;
+
+            pnButtons.Dock = DockStyle.Right;
+            pnButtons.FlowDirection = FlowDirection.TopDown;
+            pnButtons.Width = 170;
+            pnButtons.Controls.Add(ipInput);
+            AddButton(UI.ButtonAdd, btAdd_Click);
+            AddButton(UI.ButtonRefresh, delegate { RefreshList(); });
+
+            ClientSize = new Size(640, 400);
+            Controls.Add(lvFound);
+            Controls.Add(pnButtons);
+            Controls.Add(tbLog);
+            Text = m_mode == DeviceMode.WindowsPrinter ? UI.TitleAddWinPnt + UI.WinPntDrvVersion : UI.TitleAddVirtualDevice;
+            StartPosition = FormStartPosition.CenterParent;
+            Shown += delegate { OpenFinder(); };
+            FormClosed += delegate { m_find.Close(); };
+            ResumeLayout(false);
+        }
+
+        private Button AddButton(string text, EventHandler click)
+        {
+            Button bt = new Button();
+            bt.Text = text;
+            bt.Size = new Size(150, 44);
+            bt.Click += click;
+            pnButtons.Controls.Add(bt);
+            return bt;
+        }
+
+        private void OpenFinder()
+        {
+            lvFound.Items.Clear();
+            m_find = new FindDevice(m_main, lvFound, m_mode);
+            m_find.Open();
+        }
+
+        /// <summary>
+        /// Refreshes the main list, then finds anew, so that what is installed now drops out.
+        /// </summary>
+        private void RefreshList()
+        {
+            m_find.Close();
+            m_main.RefreshDevices();
+            OpenFinder();
+        }
+
+        private void btAdd_Click(object sender, EventArgs e)
+        {
+            ModelInfo model;
+            string address;
+            if (lvFound.SelectedItems.Count > 0)
+            {
+                // A found item reads "DisplayName\naddress".
+                string[] label = lvFound.SelectedItems[0].Text.Split('\n');
+                model = PrintModel.GetModelByDisplayName(label[0]);
+                address = label[1];
+            }
+            else
+            {
+                if (!ValidateChildren())
+                    return;
+                Client client = new Client(tbLog, null, ipInput.IP, null, 0);
+                if (!client.CheckNetPrinter())
+                    return;
+                model = PrintModel.GetPrinterInfo(DeviceModel.NETPNT);
+                address = client.IP.ToString();
+            }
+
+            if (Install(model, address, m_mode))
+                MessageBox.Show(UI.InstallOK, UI.MessageInformation, MessageBoxButtons.OK, MessageBoxIcon.Information);
+            else
+                MessageBox.Show(UI.InstallBAD, UI.MessageError, MessageBoxButtons.OK, MessageBoxIcon.Error);
+            RefreshList();
+        }
+
+        /// <summary>
+        /// Installs a device found at address (an IP, "BT:..", "BLE:..", a USB port or
+        /// "Usb:serial") as a Windows printer or a virtual device; false when it fails.
+        /// </summary>
+        internal bool Install(ModelInfo model, string address, DeviceMode mode)
+        {
+            if (model == null)
+                return false;
+            try
+            {
+                return mode == DeviceMode.WindowsPrinter ? InstallWinPrinter(model, address) : InstallVirtualDevice(model, address);
+            }
+            catch (Exception ex)
+            {
+                ShowLog(ex.Message);
+                return false;
+            }
+        }
+
+        private void ShowLog(string msg)
+        {
+            m_log.ShowLog(msg + "\r\n");
+        }
+
+        private bool InstallWinPrinter(ModelInfo model, string address)
+        {
+            IPAddress ip;
+            string port = address;
+            DeviceClass.ModifyUseForm(model);
+            IntPtr environment = Marshal.AllocHGlobal(520);
+            bool ok = DeviceClass.InstallWinPntDrv(environment);
+            Marshal.FreeHGlobal(environment);
+            if (ok && IPAddress.TryParse(address, out ip))
+            {
+                bool newPort;
+                port = DeviceClass.GetNewNetPort(out newPort);
+                ok = port != null && DeviceClass.AddNetPort(port, address, 9100, newPort);
+            }
+            else if (!address.StartsWith("USB"))
+            {
+                ok = false;
+            }
+            string name = DeviceClass.GetNewPntName();
+            if (!ok || name == null)
+                return false;
+            ShowLog(UI.InstallTO + name);
+            return DeviceClass.AddWinPnt(name, port, IntPtr.Zero);
+        }
+
+        /// <summary>
+        /// Writes the Device Parameters that Refresh reads back: Model, and DeviceIP, BTAddr,
+        /// BLEAddr or DeviceID (a USB printer's serial number).
+        /// </summary>
+        private bool InstallVirtualDevice(ModelInfo model, string address)
+        {
+            string hwid = @"UMDF\vPrinter";
+            if (model.DevType == devType.EScale)
+                hwid = @"UMDF\BLEScale";
+            else if (model.DevType == devType.Scanner)
+                hwid = @"UMDF\BLEScanner";
+            string devicename;
+            ShowLog(UI.InstallNetPrinter);
+            if (!DeviceClass.Install(DeviceClass.WinPntDrvPath + "\\vPrinter.inf", hwid, out devicename))
+                return false;
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Enum\" + devicename + @"\Device Parameters", true))
+            {
+                key.SetValue("Model", model.Name);
+                if (address.StartsWith("Usb:"))
+                {
+                    key.SetValue("DeviceID", address.Substring(4));
+                }
+                else if (address.StartsWith("BT:") || address.StartsWith("BLE:"))
+                {
+                    BTADDR addr = new BTADDR(address, true);
+                    key.SetValue(addr.type == BTADDR.TYPE.BLE ? "BLEAddr" : "BTAddr", addr.ToString());
+                }
+                else
+                {
+                    key.SetValue("DeviceIP", address);
+                }
+            }
+            return DeviceClass.RestartPrinter(devicename, false, false);
+        }
+    }
+}
