@@ -9,5 +9,6 @@ dotnet build -nologo -v q 002_Install/Install.csproj
 dotnet build -nologo -v q tests/MeldeTec.Tests/MeldeTec.Tests.csproj
 run=$(mktemp -d)
 export VPRINTTOOLS_STATE="$run/state" MONO_REGISTRY_PATH="$run/registry" MONO_IOMAP=all
+export LD_PRELOAD="$root/out/stubs/serialline.so"
 mkdir -p "$VPRINTTOOLS_STATE" "$MONO_REGISTRY_PATH"
 unshare -n sh -c 'ip link set lo up && exec xvfb-run -a dotnet test --no-build -nologo tests/MeldeTec.Tests/MeldeTec.Tests.csproj'

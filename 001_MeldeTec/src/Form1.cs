@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.Windows.Forms;
+using MeldeTec.Properties;
 
 namespace MeldeTec
 {
@@ -69,6 +70,7 @@ namespace MeldeTec
             pnButtons.Controls.Add(cbShowVpnt);
             AddButton(UI.ButtonAddWinPrinter, delegate { ShowAddDialog(DeviceMode.WindowsPrinter); });
             AddButton(UI.ButtonAddVirtualPrinter, delegate { ShowAddDialog(DeviceMode.VirtualDevice); });
+            AddButton(UI.ButtonPntPage, btPntPage_Click);
             AddButton(UI.ButtonRefresh, delegate { RefreshDevices(); });
             AddButton(UI.ButtonExit, btExit_Click);
 
@@ -124,6 +126,88 @@ namespace MeldeTec
         {
             using (AddDeviceForm dialog = new AddDeviceForm(this, mode))
                 dialog.ShowDialog(this);
+        }
+
+        private DeviceInfo SelectedDevice
+        {
+            get { return lvPrinter.SelectedItems.Count > 0 ? (DeviceInfo)lvPrinter.SelectedItems[0].Tag : null; }
+        }
+
+        private void btPntPage_Click(object sender, EventArgs e)
+        {
+            DeviceInfo dev = SelectedDevice;
+            if (dev == null)
+            {
+                MessageBox.Show(UI.NeedSelectPrinter, UI.MessageError, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return;
+            }
+            ModelInfo model = PrintModel.GetPrinterInfo(dev.Model);
+            if (model.DevType != devType.Printer)
+            {
+                MessageBox.Show(UI.PrinterOnly, UI.MessageError, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return;
+            }
+            if (dev.Mode == DeviceMode.WindowsPrinter)
+            {
+                WindowsPrinter wpnt = new WindowsPrinter(dev);
+                if (wpnt.Print())
+                    MessageBox.Show(UI.SendToPrinter, UI.WpntTest_Title, MessageBoxButtons.OK, MessageBoxIcon.Information);
+                else
+                    MessageBox.Show(UI.PntTest_Failed + wpnt.Error, UI.MessageError, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return;
+            }
+
+            VirtualPrinter pnt = new VirtualPrinter(dev, model);
+            if (!pnt.Open() || pnt.isPntOffline())
+            {
+                pnt.Close();
+                MessageBox.Show(UI.PntTest_Error, UI.PntTest_Title, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return;
+            }
+            PrintTestPage(pnt);
+            pnt.Close();
+            MessageBox.Show(UI.PntTest_Done, UI.PntTest_Title, MessageBoxButtons.OK, MessageBoxIcon.Information);
+        }
+
+        /// <summary>
+        /// The test page in the printer's own commands: the logo as a raster image (GS v 0), the
+        /// device's details, a QR code of the web site (GS ( k), then a cut. The texts that may be
+        /// Chinese go through PrintUniCode.
+        /// </summary>
+        private void PrintTestPage(VirtualPrinter pnt)
+        {
+            ushort width, height;
+            byte[] logo = pnt.BitmapToByteArray(Resources.quanotra, out width, out height);
+            pnt.InitPrinter();
+            pnt.PrintESC1Byte('a', 1);
+            pnt.PrintGS2Byte('v', (byte)'0', 0);
+            pnt.PrintWord((ushort)(width / 8));
+            pnt.PrintWord(height);
+            pnt.Print(logo, logo.Length);
+            pnt.PrintUniCode("====== " + UI.PntTest_Start + " ======\n");
+            pnt.PrintESC1Byte('a', 0);
+            pnt.PrintUniCode(UI.PntTest_Model);
+            pnt.Print(pnt.Model.DisplayName + "\n");
+            pnt.PrintUniCode(UI.PntTest_Port);
+            pnt.Print(pnt.Info.PortName + "\n");
+            if (pnt.Info.IP != null)
+            {
+                pnt.PrintUniCode(UI.PntTest_NetPrinter);
+                pnt.Print(pnt.Info.IP + "\n");
+            }
+            pnt.PrintUniCode(UI.PntTest_Width);
+            pnt.Print(pnt.Model.PrintWidth.ToString());
+            pnt.PrintUniCode(UI.PntTest_Dot + "\n");
+
+            byte[] url = pnt.QRPrint(UI.PntTest_URL);
+            pnt.PrintESC1Byte('a', 1);
+            pnt.QRCode((byte)'A', (byte)'2', (byte)'0');
+            pnt.QRCode((byte)'C', 6);
+            pnt.QRCode((byte)'E', (byte)'1');
+            pnt.QRCode((byte)'P', (byte)'0', 0, url.Length, url);
+            pnt.QRCode((byte)'Q', (byte)'0');
+            pnt.PrintUniCode("\n" + UI.PntTest_QRCODE + "\n" + UI.PntTest_End + "\n");
+            pnt.PrintCutFeed(false, 80);
         }
 
         /// <summary>

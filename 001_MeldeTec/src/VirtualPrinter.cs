@@ -175,7 +175,8 @@ namespace MeldeTec
             int pad = 10;
             int h = imgH + pad;
 
-            bmp = new Bitmap((int)w, h, PixelFormat.Format16bppRgb565);
+            // 32 bits a pixel: Mono's GDI+ cannot draw on a 16-bit RGB565 bitmap.
+            bmp = new Bitmap((int)w, h, PixelFormat.Format32bppRgb);
             int leftPad = ((int)w - imgW) / 2;
 
             using (Graphics g = Graphics.FromImage(bmp))
@@ -189,8 +190,8 @@ namespace MeldeTec
 
         /// <summary>
         /// Produces one bit per dot, with the leftmost dot in the high bit and a set bit printed.
-        /// Each row takes Stride/16 bytes, which is Width/8 when the width is a multiple of 8: 576
-        /// dots give a 1152-byte stride and 72 bytes per row.
+        /// Each row takes Stride/32 bytes, which is Width/8 when the width is a multiple of 8: 576
+        /// dots give a 2304-byte stride and 72 bytes per row.
         /// </summary>
         public byte[] BitmapToByteArray(Image img, out ushort width, out ushort height)
         {
@@ -219,7 +220,7 @@ namespace MeldeTec
                             bmp.UnlockBits(bmpData);
                     }
 
-                    rasterBitmap = new byte[(bmpData.Stride / 16) * bmp.Height];
+                    rasterBitmap = new byte[(bmpData.Stride / 32) * bmp.Height];
                     int rasCount = 0;
 
                     for (int y = 0; y < bmp.Height; y++)
@@ -230,8 +231,9 @@ namespace MeldeTec
 
                         for (int x = 0; x < bmp.Width; x++)
                         {
-                            // 1. 轉成 16 bitsmap 色碼
-                            ushort bitmap = (ushort)((data[dp++] << 0) | (data[dp++] << 8));
+                            // 1. 轉成 16 bitsmap 色碼 (RGB565 from the B, G, R bytes of the pixel)
+                            ushort bitmap = (ushort)(((data[dp + 2] >> 3) << 11) | ((data[dp + 1] >> 2) << 5) | (data[dp] >> 3));
+                            dp += 4;
 
                             // 2. 取出 RGB 數值
                             int R = (bitmap >> 11) & 31;

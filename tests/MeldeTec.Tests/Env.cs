@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using Xunit;
@@ -128,7 +129,7 @@ namespace MeldeTec.Tests
             DateTime end = DateTime.Now.AddSeconds(30);
             // Mono does not re-enter a timer that is still in its Tick, so the message boxes that
             // a step opens are answered by a timer of their own.
-            Timer answering = new Timer(), stepping = new Timer();
+            System.Windows.Forms.Timer answering = new System.Windows.Forms.Timer(), stepping = new System.Windows.Forms.Timer();
             answering.Interval = stepping.Interval = 50;
             answering.Tick += delegate
             {
@@ -187,12 +188,32 @@ namespace MeldeTec.Tests
         public static IDisposable NetPrinter(string model, string ip = "127.0.0.1", params string[] more)
         {
             string script = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "stubs", "netprinter.py");
-            ProcessStartInfo info = new ProcessStartInfo("python3", string.Join(" ", new[] { script, "--model", model, "--ip", ip }.Concat(more)));
-            info.UseShellExecute = false;
-            info.RedirectStandardOutput = true;
-            Process process = Process.Start(info);
+            Process process = Run("python3", string.Join(" ", new[] { script, "--model", model, "--ip", ip }.Concat(more)));
             Assert.Equal("listening", process.StandardOutput.ReadLine());
             return new Stopper(process);
+        }
+
+        /// <summary>
+        /// The serial port name in the working directory as a pty joined to target (a socat
+        /// address), until disposed.
+        /// </summary>
+        public static IDisposable Pty(string name, string target)
+        {
+            string link = Path.Combine(Environment.CurrentDirectory, name);
+            Process process = Run("socat", "PTY,link=" + link + ",raw,echo=0 " + target);
+            for (int i = 0; i < 100 && !File.Exists(link); i++)
+                Thread.Sleep(20);
+            // socat sets the pty up after it links it.
+            Thread.Sleep(200);
+            return new Stopper(process);
+        }
+
+        private static Process Run(string file, string arguments)
+        {
+            ProcessStartInfo info = new ProcessStartInfo(file, arguments);
+            info.UseShellExecute = false;
+            info.RedirectStandardOutput = true;
+            return Process.Start(info);
         }
 
         private class Stopper : IDisposable
