@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.Windows.Forms;
 using MeldeTec.Properties;
+using Microsoft.Win32;
 
 namespace MeldeTec
 {
@@ -70,6 +71,8 @@ namespace MeldeTec
             pnButtons.Controls.Add(cbShowVpnt);
             AddButton(UI.ButtonAddWinPrinter, delegate { ShowAddDialog(DeviceMode.WindowsPrinter); });
             AddButton(UI.ButtonAddVirtualPrinter, delegate { ShowAddDialog(DeviceMode.VirtualDevice); });
+            AddButton(UI.ButtonDelPrinter, btDelPrinter_Click);
+            AddButton(UI.ButtonSharePrinter, btSharePrinter_Click);
             AddButton(UI.ButtonPntPage, btPntPage_Click);
             AddButton(UI.ButtonRefresh, delegate { RefreshDevices(); });
             AddButton(UI.ButtonExit, btExit_Click);
@@ -133,18 +136,130 @@ namespace MeldeTec
             get { return lvPrinter.SelectedItems.Count > 0 ? (DeviceInfo)lvPrinter.SelectedItems[0].Tag : null; }
         }
 
+        private static void ShowError(string text)
+        {
+            MessageBox.Show(text, UI.MessageError, MessageBoxButtons.OK, MessageBoxIcon.Error);
+        }
+
+        /// <summary>
+        /// The instance ID of a virtual device, such as ROOT\PORTS\0001: the ROOT key that holds
+        /// its key with its port. Null when none does.
+        /// </summary>
+        private static string DeviceInstance(DeviceInfo dev)
+        {
+            foreach (string root in new[] { "PORTS", "BLUETOOTH", "USB" })
+            {
+                string instance = @"ROOT\" + root + @"\" + dev.Port;
+                using (RegistryKey key = DeviceParameters(instance, false))
+                {
+                    if (key != null && (string)key.GetValue("PortName") == dev.PortName)
+                        return instance;
+                }
+            }
+            return null;
+        }
+
+        private static RegistryKey DeviceParameters(string instance, bool writable)
+        {
+            return Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Enum\" + instance + @"\Device Parameters", writable);
+        }
+
+        /// <summary>
+        /// Deletes a Windows printer with its TCPIP port, or a virtual device. A primary printer
+        /// goes only after its share; deleting the share frees the primary.
+        /// </summary>
+        private void btDelPrinter_Click(object sender, EventArgs e)
+        {
+            DeviceInfo dev = SelectedDevice;
+            if (dev == null)
+            {
+                ShowError(UI.NeedSelectPrinter);
+                return;
+            }
+            string name = dev.PrinterName ?? dev.ModelName + UI.StringOn + dev.PortName;
+            if (MessageBox.Show(UI.AskDeletePrinter + name + "?", UI.MessageQuestion, MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
+                return;
+            if (dev.Mode == DeviceMode.WindowsPrinter)
+            {
+                if (DeviceClass.RemoveWinPnt(dev.PrinterName) && dev.PortName.ToUpper().StartsWith("TCPIP"))
+                    DeviceClass.RemoveNetPort(dev.PortName);
+            }
+            else if (dev.ServerMode)
+            {
+                ShowError(UI.DeleteSharedPrinterFirst);
+                return;
+            }
+            else
+            {
+                DeviceInfo primary = dev.ClientMode ? m_device.GetDeviceInfoByPortName(dev.SharePort) : null;
+                string instance = DeviceInstance(dev);
+                if (instance != null && DeviceClass.RemovePrinter(instance, dev.IsLPT, false) && primary != null)
+                {
+                    using (RegistryKey key = DeviceParameters(DeviceInstance(primary), true))
+                        key.SetValue("ServerMode", 0, RegistryValueKind.DWord);
+                }
+            }
+            RefreshDevices();
+        }
+
+        /// <summary>
+        /// Shares a primary virtual printer: a client-mode virtual device is installed whose
+        /// SharePort is the primary's port, and the primary gets ServerMode and the share's port.
+        /// </summary>
+        private void btSharePrinter_Click(object sender, EventArgs e)
+        {
+            DeviceInfo dev = SelectedDevice;
+            string error = null;
+            if (dev == null)
+                error = UI.NeedSelectPrinter;
+            else if (dev.Mode == DeviceMode.WindowsPrinter)
+                error = UI.ErrorShareVpntOnly;
+            else if (PrintModel.GetPrinterInfo(dev.Model).DevType != devType.Printer)
+                error = UI.NotPrinterDevice;
+            else if (dev.ClientMode)
+                error = UI.NotPrimaryPrinter;
+            else if (dev.ServerMode)
+                error = UI.AlreadySharePrinter;
+            if (error != null)
+            {
+                ShowError(error);
+                return;
+            }
+
+            string primary = DeviceInstance(dev);
+            string share;
+            Debug.ShowLog(UI.InstallSharePrinter);
+            if (primary != null && DeviceClass.Install(DeviceClass.WinPntDrvPath + "\\vPrinter.inf", @"UMDF\vPrinter", out share))
+            {
+                string sharePort;
+                using (RegistryKey key = DeviceParameters(share, true))
+                {
+                    key.SetValue("ClientMode", 1, RegistryValueKind.DWord);
+                    key.SetValue("SharePort", dev.PortName);
+                    sharePort = (string)key.GetValue("PortName");
+                }
+                using (RegistryKey key = DeviceParameters(primary, true))
+                {
+                    key.SetValue("ServerMode", 1, RegistryValueKind.DWord);
+                    key.SetValue("SharePort", sharePort);
+                }
+                DeviceClass.RestartPrinter(share, false, false);
+            }
+            RefreshDevices();
+        }
+
         private void btPntPage_Click(object sender, EventArgs e)
         {
             DeviceInfo dev = SelectedDevice;
             if (dev == null)
             {
-                MessageBox.Show(UI.NeedSelectPrinter, UI.MessageError, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                ShowError(UI.NeedSelectPrinter);
                 return;
             }
             ModelInfo model = PrintModel.GetPrinterInfo(dev.Model);
             if (model.DevType != devType.Printer)
             {
-                MessageBox.Show(UI.PrinterOnly, UI.MessageError, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                ShowError(UI.PrinterOnly);
                 return;
             }
             if (dev.Mode == DeviceMode.WindowsPrinter)
@@ -153,7 +268,7 @@ namespace MeldeTec
                 if (wpnt.Print())
                     MessageBox.Show(UI.SendToPrinter, UI.WpntTest_Title, MessageBoxButtons.OK, MessageBoxIcon.Information);
                 else
-                    MessageBox.Show(UI.PntTest_Failed + wpnt.Error, UI.MessageError, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    ShowError(UI.PntTest_Failed + wpnt.Error);
                 return;
             }
 
