@@ -10,7 +10,9 @@ namespace MeldeTec
     /// <summary>
     /// The add dialog. FindDevice fills its list in the dialog's mode while it is open; Add
     /// installs the selected device, or with none selected the printer at the IP typed in, as a
-    /// Windows printer (WindowsPrinter) or as a virtual device (VirtualDevice).
+    /// Windows printer (WindowsPrinter) or as a virtual device (VirtualDevice). In AllPrinter mode
+    /// it is the auto-install dialog, which installs the selected or all found printers as Windows
+    /// printers, and unless "Windows printer driver only" is checked as virtual devices too.
     /// </summary>
     public class AddDeviceForm : Form
     {
@@ -22,6 +24,7 @@ namespace MeldeTec
         private IpInputBox ipInput;
         private TextBox tbLog;
         private FlowLayoutPanel pnButtons;
+        private CheckBox cbWinDrv;
 
         public AddDeviceForm(Form1 main, DeviceMode mode)
         {
@@ -53,15 +56,38 @@ namespace MeldeTec
             pnButtons.Dock = DockStyle.Right;
             pnButtons.FlowDirection = FlowDirection.TopDown;
             pnButtons.Width = 170;
-            pnButtons.Controls.Add(ipInput);
-            AddButton(UI.ButtonAdd, btAdd_Click);
-            AddButton(UI.ButtonRefresh, delegate { RefreshList(); });
 
             ClientSize = new Size(640, 400);
             Controls.Add(lvFound);
             Controls.Add(pnButtons);
             Controls.Add(tbLog);
-            Text = m_mode == DeviceMode.WindowsPrinter ? UI.TitleAddWinPnt + UI.WinPntDrvVersion : UI.TitleAddVirtualDevice;
+            if (m_mode == DeviceMode.AllPrinter)
+            {
+                Label lbTop = new Label();
+                lbTop.Text = UI.AutoInstallForm_lbTop1 + "\n" + UI.AutoInstallForm_lbTop2;
+                lbTop.Dock = DockStyle.Top;
+                lbTop.Height = 40;
+                Label lbBottom = new Label();
+                lbBottom.Text = UI.AutoInstallForm_lbBottom;
+                lbBottom.AutoSize = true;
+                cbWinDrv = new CheckBox();
+                cbWinDrv.Text = UI.AutoInstallForm_cbWinDrv;
+                cbWinDrv.AutoSize = true;
+                pnButtons.Controls.Add(lbBottom);
+                pnButtons.Controls.Add(cbWinDrv);
+                AddButton(UI.AutoInstallForm_btInstallAll, delegate { InstallFound(lvFound.Items); });
+                AddButton(UI.AutoInstallForm_btInstall, delegate { InstallFound(lvFound.SelectedItems); });
+                AddButton(UI.AutoInstallForm_btCancel, delegate { Close(); });
+                Controls.Add(lbTop);
+                Text = UI.AutoInstallForm_Title;
+            }
+            else
+            {
+                pnButtons.Controls.Add(ipInput);
+                AddButton(UI.ButtonAdd, btAdd_Click);
+                AddButton(UI.ButtonRefresh, delegate { RefreshList(); });
+                Text = m_mode == DeviceMode.WindowsPrinter ? UI.TitleAddWinPnt + UI.WinPntDrvVersion : UI.TitleAddVirtualDevice;
+            }
             StartPosition = FormStartPosition.CenterParent;
             Shown += delegate { OpenFinder(); };
             FormClosed += delegate { m_find.Close(); };
@@ -122,6 +148,34 @@ namespace MeldeTec
             else
                 MessageBox.Show(UI.InstallBAD, UI.MessageError, MessageBoxButtons.OK, MessageBoxIcon.Error);
             RefreshList();
+        }
+
+        /// <summary>
+        /// Installs each found printer as a Windows printer, and unless cbWinDrv is checked as a
+        /// virtual device too; then tells how it went and closes.
+        /// </summary>
+        private void InstallFound(System.Collections.IList items)
+        {
+            if (items.Count == 0)
+                return;
+            bool ok = true;
+            foreach (ListViewItem item in new System.Collections.ArrayList(items))
+            {
+                string[] label = item.Text.Split('\n');
+                ModelInfo model = PrintModel.GetModelByDisplayName(label[0]);
+                ok &= Install(model, label[1], DeviceMode.WindowsPrinter);
+                m_main.RefreshDevices();
+                if (!cbWinDrv.Checked)
+                {
+                    ok &= Install(model, label[1], DeviceMode.VirtualDevice);
+                    m_main.RefreshDevices();
+                }
+            }
+            if (ok)
+                m_find.InstallOK();
+            else
+                MessageBox.Show(UI.InstallBAD, UI.MessageError, MessageBoxButtons.OK, MessageBoxIcon.Error);
+            Close();
         }
 
         /// <summary>
@@ -194,6 +248,11 @@ namespace MeldeTec
                 if (address.StartsWith("Usb:"))
                 {
                     key.SetValue("DeviceID", address.Substring(4));
+                }
+                else if (address.StartsWith("USB"))
+                {
+                    // A USB printer found by its port: the device is known by its serial number.
+                    key.SetValue("DeviceID", m_main.GetDevice().HardwareInfo.Find(x => x.PortName == address).SerialNo);
                 }
                 else if (address.StartsWith("BT:") || address.StartsWith("BLE:"))
                 {

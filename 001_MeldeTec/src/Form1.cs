@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Threading;
 using System.Windows.Forms;
 using MeldeTec.Properties;
 using Microsoft.Win32;
@@ -74,6 +75,7 @@ namespace MeldeTec
             AddButton(UI.ButtonDelPrinter, btDelPrinter_Click);
             AddButton(UI.ButtonSharePrinter, btSharePrinter_Click);
             AddButton(UI.ButtonPntPage, btPntPage_Click);
+            AddButton(UI.ButtonFind, btFind_Click);
             AddButton(UI.ButtonRefresh, delegate { RefreshDevices(); });
             AddButton(UI.ButtonExit, btExit_Click);
 
@@ -134,6 +136,27 @@ namespace MeldeTec
         private DeviceInfo SelectedDevice
         {
             get { return lvPrinter.SelectedItems.Count > 0 ? (DeviceInfo)lvPrinter.SelectedItems[0].Tag : null; }
+        }
+
+        /// <summary>
+        /// Probes for a few seconds for printers not installed yet, then offers to install them.
+        /// </summary>
+        private void btFind_Click(object sender, EventArgs e)
+        {
+            FindDevice probe = new FindDevice(this, null, DeviceMode.AllPrinter);
+            probe.Open();
+            for (int i = 0; i < 30 && !probe.FindNewPnt; i++)
+            {
+                Application.DoEvents();
+                Thread.Sleep(100);
+            }
+            probe.Close();
+            if (!probe.FindNewPnt)
+            {
+                probe.ErrorNotFound();
+                return;
+            }
+            ShowAddDialog(DeviceMode.AllPrinter);
         }
 
         private static void ShowError(string text)
