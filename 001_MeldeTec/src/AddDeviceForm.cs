@@ -14,19 +14,17 @@ namespace MeldeTec
     /// it is the auto-install dialog, which installs the selected or all found printers as Windows
     /// printers, and unless "Windows printer driver only" is checked as virtual devices too.
     /// </summary>
-    public class AddDeviceForm : Form
+    public class AddDeviceForm : DeviceListForm
     {
         private Form1 m_main;
         private DeviceMode m_mode;
         private FindDevice m_find;
         private LogClass m_log = new LogClass();
-        private ListView lvFound;
-        private IpInputBox ipInput;
-        private TextBox tbLog;
-        private FlowLayoutPanel pnButtons;
+        private IpInputBox ipInput = new IpInputBox("");
         private CheckBox cbWinDrv;
 
         public AddDeviceForm(Form1 main, DeviceMode mode)
+            : base(new Size(640, 400), 90)
         {
             m_main = main;
             m_mode = mode;
@@ -36,31 +34,7 @@ namespace MeldeTec
 
         private void InitializeComponent()
         {
-            lvFound = new ListView();
-            ipInput = new IpInputBox("");
-            tbLog = new TextBox();
-            pnButtons = new FlowLayoutPanel();
             SuspendLayout();
-
-            lvFound.Dock = DockStyle.Fill;
-            lvFound.View = View.LargeIcon;
-            lvFound.MultiSelect = false;
-            lvFound.HideSelection = false;
-
-            tbLog.Dock = DockStyle.Bottom;
-            tbLog.Multiline = true;
-            tbLog.ReadOnly = true;
-            tbLog.ScrollBars = ScrollBars.Vertical;
-            tbLog.Height = 90;
-
-            pnButtons.Dock = DockStyle.Right;
-            pnButtons.FlowDirection = FlowDirection.TopDown;
-            pnButtons.Width = 170;
-
-            ClientSize = new Size(640, 400);
-            Controls.Add(lvFound);
-            Controls.Add(pnButtons);
-            Controls.Add(tbLog);
             if (m_mode == DeviceMode.AllPrinter)
             {
                 Label lbTop = new Label();
@@ -70,13 +44,14 @@ namespace MeldeTec
                 Label lbBottom = new Label();
                 lbBottom.Text = UI.AutoInstallForm_lbBottom;
                 lbBottom.AutoSize = true;
+                lbBottom.MaximumSize = new Size(150, 0);
                 cbWinDrv = new CheckBox();
                 cbWinDrv.Text = UI.AutoInstallForm_cbWinDrv;
                 cbWinDrv.AutoSize = true;
                 pnButtons.Controls.Add(lbBottom);
                 pnButtons.Controls.Add(cbWinDrv);
-                AddButton(UI.AutoInstallForm_btInstallAll, delegate { InstallFound(lvFound.Items); });
-                AddButton(UI.AutoInstallForm_btInstall, delegate { InstallFound(lvFound.SelectedItems); });
+                AddButton(UI.AutoInstallForm_btInstallAll, delegate { InstallFound(lvPrinter.Items); });
+                AddButton(UI.AutoInstallForm_btInstall, delegate { InstallFound(lvPrinter.SelectedItems); });
                 AddButton(UI.AutoInstallForm_btCancel, delegate { Close(); });
                 Controls.Add(lbTop);
                 Text = UI.AutoInstallForm_Title;
@@ -94,20 +69,10 @@ namespace MeldeTec
             ResumeLayout(false);
         }
 
-        private Button AddButton(string text, EventHandler click)
-        {
-            Button bt = new Button();
-            bt.Text = text;
-            bt.Size = new Size(150, 44);
-            bt.Click += click;
-            pnButtons.Controls.Add(bt);
-            return bt;
-        }
-
         private void OpenFinder()
         {
-            lvFound.Items.Clear();
-            m_find = new FindDevice(m_main, lvFound, m_mode);
+            lvPrinter.Items.Clear();
+            m_find = new FindDevice(m_main, lvPrinter, m_mode);
             m_find.Open();
         }
 
@@ -125,10 +90,10 @@ namespace MeldeTec
         {
             ModelInfo model;
             string address;
-            if (lvFound.SelectedItems.Count > 0)
+            if (lvPrinter.SelectedItems.Count > 0)
             {
                 // A found item reads "DisplayName\naddress".
-                string[] label = lvFound.SelectedItems[0].Text.Split('\n');
+                string[] label = lvPrinter.SelectedItems[0].Text.Split('\n');
                 model = PrintModel.GetModelByDisplayName(label[0]);
                 address = label[1];
             }
@@ -240,9 +205,9 @@ namespace MeldeTec
                 hwid = @"UMDF\BLEScanner";
             string devicename;
             ShowLog(UI.InstallNetPrinter);
-            if (!DeviceClass.Install(DeviceClass.WinPntDrvPath + "\\vPrinter.inf", hwid, out devicename))
+            if (!AddRootDevice(hwid, out devicename))
                 return false;
-            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Enum\" + devicename + @"\Device Parameters", true))
+            using (RegistryKey key = DeviceParameters(devicename, true))
             {
                 key.SetValue("Model", model.Name);
                 if (address.StartsWith("Usb:"))

@@ -11,16 +11,13 @@ namespace MeldeTec
     /// The main window: the device list that DeviceClass.Refresh builds, the log that Debug writes
     /// to, and the buttons.
     /// </summary>
-    public class Form1 : Form
+    public class Form1 : DeviceListForm
     {
         private const int WM_DEVICECHANGE = 0x0219;
         private const int DBT_DEVICEARRIVAL = 0x8000;
         private const int DBT_DEVICEREMOVECOMPLETE = 0x8004;
 
-        public ListView lvPrinter;
-        private TextBox tbLog;
-        private CheckBox cbShowVpnt;
-        private FlowLayoutPanel pnButtons;
+        private CheckBox cbShowVpnt = new CheckBox();
         private DeviceClass m_device = new DeviceClass();
         private bool m_loaded;
 
@@ -31,6 +28,7 @@ namespace MeldeTec
         public event EventHandler OnUsbRemoved;
 
         public Form1()
+            : base(new Size(760, 480), 120)
         {
             // The texts are read by InitializeComponent, so the language is picked first.
             UI.Init();
@@ -44,27 +42,7 @@ namespace MeldeTec
 
         private void InitializeComponent()
         {
-            lvPrinter = new ListView();
-            tbLog = new TextBox();
-            cbShowVpnt = new CheckBox();
-            pnButtons = new FlowLayoutPanel();
             SuspendLayout();
-
-            lvPrinter.Dock = DockStyle.Fill;
-            lvPrinter.View = View.LargeIcon;
-            lvPrinter.MultiSelect = false;
-            lvPrinter.HideSelection = false;
-
-            tbLog.Dock = DockStyle.Bottom;
-            tbLog.Multiline = true;
-            tbLog.ReadOnly = true;
-            tbLog.ScrollBars = ScrollBars.Vertical;
-            tbLog.Height = 120;
-
-            pnButtons.Dock = DockStyle.Right;
-            pnButtons.FlowDirection = FlowDirection.TopDown;
-            pnButtons.Width = 150;
-
             cbShowVpnt.Text = UI.ChkBoxShowVpnt;
             cbShowVpnt.Checked = true;
             cbShowVpnt.AutoSize = true;
@@ -79,25 +57,11 @@ namespace MeldeTec
             AddButton(UI.ButtonRefresh, delegate { RefreshDevices(); });
             AddButton(UI.ButtonExit, btExit_Click);
 
-            ClientSize = new Size(760, 480);
-            Controls.Add(lvPrinter);
-            Controls.Add(pnButtons);
-            Controls.Add(tbLog);
             Text = UI.ProgramName + " " + UI.ProgramVersion;
             StartPosition = FormStartPosition.CenterScreen;
             Load += Form1_Load;
             FormClosed += Form1_FormClosed;
             ResumeLayout(false);
-        }
-
-        private Button AddButton(string text, EventHandler click)
-        {
-            Button bt = new Button();
-            bt.Text = text;
-            bt.Size = new Size(130, 44);
-            bt.Click += click;
-            pnButtons.Controls.Add(bt);
-            return bt;
         }
 
         private void Form1_Load(object sender, EventArgs e)
@@ -182,11 +146,6 @@ namespace MeldeTec
             return null;
         }
 
-        private static RegistryKey DeviceParameters(string instance, bool writable)
-        {
-            return Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Enum\" + instance + @"\Device Parameters", writable);
-        }
-
         /// <summary>
         /// Deletes a Windows printer with its TCPIP port, or a virtual device. A primary printer
         /// goes only after its share; deleting the share frees the primary.
@@ -252,7 +211,7 @@ namespace MeldeTec
             string primary = DeviceInstance(dev);
             string share;
             Debug.ShowLog(UI.InstallSharePrinter);
-            if (primary != null && DeviceClass.Install(DeviceClass.WinPntDrvPath + "\\vPrinter.inf", @"UMDF\vPrinter", out share))
+            if (primary != null && AddRootDevice(@"UMDF\vPrinter", out share))
             {
                 string sharePort;
                 using (RegistryKey key = DeviceParameters(share, true))
