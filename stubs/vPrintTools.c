@@ -342,34 +342,22 @@ int AddNetPort(const wchar *portname, const wchar *ip, uint32_t port, int newPor
     return append_line("ports", name, addr, number);
 }
 
-/* Result, where given, receives 0 or a Win32-style error code. */
-int AddWinPnt(const wchar *printerName, const wchar *portName, uint32_t *result)
+/* The driver must be installed, the name free and the port known; Result is not written. */
+int AddWinPnt(const wchar *printerName, const wchar *portName, void *result)
 {
     fields f;
     char name[FIELD], port[FIELD];
-    uint32_t code = 0;
     get_w(name, sizeof name, printerName);
     get_w(port, sizeof port, portName);
     if (access(state_file("driver"), F_OK) != 0)
-    {
         set_error("the printer driver is not installed");
-        code = 1797; /* ERROR_UNKNOWN_PRINTER_DRIVER */
-    }
     else if (find_line("printers", name, f) >= 0)
-    {
         set_error("the printer already exists");
-        code = 1802; /* ERROR_PRINTER_ALREADY_EXISTS */
-    }
     else if (!port_exists(port))
-    {
         set_error("the port does not exist");
-        code = 1796; /* ERROR_UNKNOWN_PORT */
-    }
-    else if (!append_line("printers", name, port, "Quanotra Printer"))
-        code = 5;
-    if (result != NULL)
-        *result = code;
-    return code == 0;
+    else
+        return append_line("printers", name, port, "Quanotra Printer");
+    return 0;
 }
 
 int RemoveWinPnt(const wchar *printerName)

@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Drawing;
 using System.Net;
 using System.Runtime.InteropServices;
@@ -88,14 +89,10 @@ namespace MeldeTec
 
         private void btAdd_Click(object sender, EventArgs e)
         {
-            ModelInfo model;
-            string address;
+            bool ok;
             if (lvPrinter.SelectedItems.Count > 0)
             {
-                // A found item reads "DisplayName\naddress".
-                string[] label = lvPrinter.SelectedItems[0].Text.Split('\n');
-                model = PrintModel.GetModelByDisplayName(label[0]);
-                address = label[1];
+                ok = InstallItem(lvPrinter.SelectedItems[0], m_mode);
             }
             else
             {
@@ -104,11 +101,10 @@ namespace MeldeTec
                 Client client = new Client(tbLog, null, ipInput.IP, null, 0);
                 if (!client.CheckNetPrinter())
                     return;
-                model = PrintModel.GetPrinterInfo(DeviceModel.NETPNT);
-                address = client.IP.ToString();
+                ok = Install(PrintModel.GetPrinterInfo(DeviceModel.NETPNT), client.IP.ToString(), m_mode);
             }
 
-            if (Install(model, address, m_mode))
+            if (ok)
                 MessageBox.Show(UI.InstallOK, UI.MessageInformation, MessageBoxButtons.OK, MessageBoxIcon.Information);
             else
                 MessageBox.Show(UI.InstallBAD, UI.MessageError, MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -119,20 +115,18 @@ namespace MeldeTec
         /// Installs each found printer as a Windows printer, and unless cbWinDrv is checked as a
         /// virtual device too; then tells how it went and closes.
         /// </summary>
-        private void InstallFound(System.Collections.IList items)
+        private void InstallFound(IList items)
         {
             if (items.Count == 0)
                 return;
             bool ok = true;
-            foreach (ListViewItem item in new System.Collections.ArrayList(items))
+            foreach (ListViewItem item in new ArrayList(items))
             {
-                string[] label = item.Text.Split('\n');
-                ModelInfo model = PrintModel.GetModelByDisplayName(label[0]);
-                ok &= Install(model, label[1], DeviceMode.WindowsPrinter);
+                ok &= InstallItem(item, DeviceMode.WindowsPrinter);
                 m_main.RefreshDevices();
                 if (!cbWinDrv.Checked)
                 {
-                    ok &= Install(model, label[1], DeviceMode.VirtualDevice);
+                    ok &= InstallItem(item, DeviceMode.VirtualDevice);
                     m_main.RefreshDevices();
                 }
             }
@@ -143,11 +137,18 @@ namespace MeldeTec
             Close();
         }
 
+        private bool InstallItem(ListViewItem item, DeviceMode mode)
+        {
+            // A found item reads "DisplayName\naddress".
+            string[] label = item.Text.Split('\n');
+            return Install(PrintModel.GetModelByDisplayName(label[0]), label[1], mode);
+        }
+
         /// <summary>
         /// Installs a device found at address (an IP, "BT:..", "BLE:..", a USB port or
         /// "Usb:serial") as a Windows printer or a virtual device; false when it fails.
         /// </summary>
-        internal bool Install(ModelInfo model, string address, DeviceMode mode)
+        private bool Install(ModelInfo model, string address, DeviceMode mode)
         {
             if (model == null)
                 return false;
