@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Configuration;
 using System.Drawing;
 using System.Net;
 using System.Runtime.InteropServices;
@@ -21,7 +22,7 @@ namespace MeldeTec
         private DeviceMode m_mode;
         private FindDevice m_find;
         private LogClass m_log = new LogClass();
-        private IpInputBox ipInput = new IpInputBox("");
+        private IpInputBox ipInput = new IpInputBox(ConfigurationManager.AppSettings["PrinterIP"]);
         private CheckBox cbWinDrv;
 
         public AddDeviceForm(Form1 main, DeviceMode mode)
@@ -49,6 +50,7 @@ namespace MeldeTec
                 cbWinDrv = new CheckBox();
                 cbWinDrv.Text = UI.AutoInstallForm_cbWinDrv;
                 cbWinDrv.AutoSize = true;
+                cbWinDrv.MaximumSize = lbBottom.MaximumSize;
                 pnButtons.Controls.Add(lbBottom);
                 pnButtons.Controls.Add(cbWinDrv);
                 AddButton(UI.AutoInstallForm_btInstallAll, delegate { InstallFound(lvPrinter.Items); });
@@ -122,8 +124,13 @@ namespace MeldeTec
             bool ok = true;
             foreach (ListViewItem item in new ArrayList(items))
             {
-                ok &= InstallItem(item, DeviceMode.WindowsPrinter);
-                m_main.RefreshDevices();
+                // A Bluetooth or BLE device has no port for a Windows printer: it gets its
+                // virtual device alone.
+                if (!item.Text.Contains("\nBT:") && !item.Text.Contains("\nBLE:"))
+                {
+                    ok &= InstallItem(item, DeviceMode.WindowsPrinter);
+                    m_main.RefreshDevices();
+                }
                 if (!cbWinDrv.Checked)
                 {
                     ok &= InstallItem(item, DeviceMode.VirtualDevice);

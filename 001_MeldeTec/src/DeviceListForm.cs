@@ -44,7 +44,7 @@ namespace MeldeTec
         {
             Button bt = new Button();
             bt.Text = text;
-            bt.Size = new Size(140, 44);
+            bt.Size = new Size(140, 40);
             bt.Click += click;
             pnButtons.Controls.Add(bt);
             return bt;

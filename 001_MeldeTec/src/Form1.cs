@@ -28,7 +28,7 @@ namespace MeldeTec
         public event EventHandler OnUsbRemoved;
 
         public Form1()
-            : base(new Size(760, 480), 120)
+            : base(new Size(780, 560), 120)
         {
             // The texts are read by InitializeComponent, so the language is picked first.
             UI.Init();

@@ -31,6 +31,7 @@ namespace MeldeTec.Tests
         public void FindNewPrintersInstallsTheSelectedOrAllFound()
         {
             Env.Write("usb", Env.Usb("SN0001"));
+            Env.Write("bluetooth", "11:22:33:44:55:66\tPP8A");
             using (Env.NetPrinter("PP7C"))
             {
                 Form1 form = Env.Start();
@@ -40,9 +41,9 @@ namespace MeldeTec.Tests
                 Assert.Null(Registry.LocalMachine.OpenSubKey(Env.RootKey + @"\PORTS"));
 
                 Assert.Equal(new[] { done }, FindAndInstall(form, null, false));
-                Assert.Equal("Quanotra Printer #1\tTCPIP\tQuanotra Printer", Env.Read("printers").Last());
-                Assert.Equal(new[] { "Quanotra PP7-C Printer\nCOM3|PP7C", "Quanotra Printer|PP7C", "Quanotra Printer #1|NETPNT" }, Env.Items(form));
-                Assert.Equal("127.0.0.1", form.GetDevice().GetDeviceInfoByPortName("COM3").IP.ToString());
+                Assert.Equal(new[] { "Quanotra Printer\tUSB001\tQuanotra Printer", "Quanotra Printer #1\tTCPIP\tQuanotra Printer" }, Env.Read("printers"));
+                Assert.Equal(new[] { "11:22:33:44:55:66", "127.0.0.1" }, form.GetDevice().DeviceInfo
+                    .Where(d => d.Mode == DeviceMode.VirtualDevice).Select(d => d.IP != null ? d.IP.ToString() : d.BTAddr.ToString()).OrderBy(a => a));
                 form.Close();
             }
         }
