@@ -331,18 +331,17 @@ namespace MeldeTec
             {
                 if (dev.Mode == DeviceMode.VirtualDevice && !cbShowVpnt.Checked)
                     continue;
-                string text;
-                string image;
+                string text = dev.ModelName + "\n" + dev.PortName;
+                string image = dev.Model.ToString() + (dev.online ? "" : "_OL");
                 if (dev.Mode == DeviceMode.WindowsPrinter)
+                {
                     text = dev.PrinterName;
+                }
                 else if (dev.ClientMode)
+                {
                     text = dev.PortName + "\n" + UI.SharePrinterWith + dev.SharePort;
-                else
-                    text = dev.ModelName + "\n" + dev.PortName;
-                if (dev.ClientMode)
                     image = DeviceModel.SHARE.ToString();
-                else
-                    image = dev.Model.ToString() + (dev.online ? "" : "_OL");
+                }
                 lvPrinter.Items.Add(text, image).Tag = dev;
             }
             lvPrinter.EndUpdate();
@@ -350,20 +349,14 @@ namespace MeldeTec
 
         protected override void WndProc(ref Message m)
         {
-            if (m.Msg == WM_DEVICECHANGE)
+            // wParam is read only for WM_DEVICECHANGE: other messages may carry a pointer there.
+            long change = m.Msg == WM_DEVICECHANGE ? m.WParam.ToInt64() : 0;
+            if (change == DBT_DEVICEARRIVAL || change == DBT_DEVICEREMOVECOMPLETE)
             {
-                int change = m.WParam.ToInt32();
-                EventHandler handler = null;
-                if (change == DBT_DEVICEARRIVAL)
-                    handler = OnUsbAdded;
-                else if (change == DBT_DEVICEREMOVECOMPLETE)
-                    handler = OnUsbRemoved;
-                if (change == DBT_DEVICEARRIVAL || change == DBT_DEVICEREMOVECOMPLETE)
-                {
-                    if (handler != null)
-                        handler(this, EventArgs.Empty);
-                    RefreshDevices();
-                }
+                EventHandler handler = change == DBT_DEVICEARRIVAL ? OnUsbAdded : OnUsbRemoved;
+                if (handler != null)
+                    handler(this, EventArgs.Empty);
+                RefreshDevices();
             }
             base.WndProc(ref m);
         }
