@@ -10,6 +10,9 @@ export MONO_IOMAP=all
 export LD_PRELOAD="$root/out/stubs/serialline.so"
 mkdir -p "$VPRINTTOOLS_STATE" "$MONO_REGISTRY_PATH"
 if [ "$1" = launcher ]; then
-    cd "$root/out" && exec mono Install.exe
+    # Mono's shell execute takes MeldeTec.exe from PATH (executable files only), then enters the
+    # working directory "bin\" as written.
+    chmod +x "$root/out/bin/MeldeTec.exe" && ln -sfn bin "$root/out/bin\\"
+    cd "$root/out" && PATH="$root/out/bin:$PATH" exec mono Install.exe
 fi
 cd "$root/out/bin" && exec mono MeldeTec.exe
