@@ -49,8 +49,9 @@ namespace MeldeTec
                 lbBottom.MaximumSize = new Size(150, 0);
                 cbWinDrv = new CheckBox();
                 cbWinDrv.Text = UI.AutoInstallForm_cbWinDrv;
-                cbWinDrv.AutoSize = true;
-                cbWinDrv.MaximumSize = lbBottom.MaximumSize;
+                // Mono clips an auto-sized check box at its maximum width, so it gets the height
+                // of its caption wrapped beside the box.
+                cbWinDrv.Size = new Size(150, TextRenderer.MeasureText(cbWinDrv.Text, cbWinDrv.Font, new Size(130, 0), TextFormatFlags.WordBreak).Height + 6);
                 pnButtons.Controls.Add(lbBottom);
                 pnButtons.Controls.Add(cbWinDrv);
                 AddButton(UI.AutoInstallForm_btInstallAll, delegate { InstallFound(lvPrinter.Items); });
