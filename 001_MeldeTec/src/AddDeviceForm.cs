@@ -51,7 +51,8 @@ namespace MeldeTec
                 cbWinDrv.Text = UI.AutoInstallForm_cbWinDrv;
                 // Mono clips an auto-sized check box at its maximum width, so it gets the height
                 // of its caption wrapped beside the box.
-                cbWinDrv.Size = new Size(150, TextRenderer.MeasureText(cbWinDrv.Text, cbWinDrv.Font, new Size(130, 0), TextFormatFlags.WordBreak).Height + 6);
+                int width = lbBottom.MaximumSize.Width;
+                cbWinDrv.Size = new Size(width, TextRenderer.MeasureText(cbWinDrv.Text, cbWinDrv.Font, new Size(width - 20, 0), TextFormatFlags.WordBreak).Height + 6);
                 pnButtons.Controls.Add(lbBottom);
                 pnButtons.Controls.Add(cbWinDrv);
                 AddButton(UI.AutoInstallForm_btInstallAll, delegate { InstallFound(lvPrinter.Items); });

@@ -208,7 +208,7 @@ namespace MeldeTec.Tests
             return new Stopper(process);
         }
 
-        private static Process Run(string file, string arguments)
+        public static Process Run(string file, string arguments)
         {
             ProcessStartInfo info = new ProcessStartInfo(file, arguments);
             info.UseShellExecute = false;

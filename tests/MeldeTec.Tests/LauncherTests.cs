@@ -18,7 +18,7 @@ namespace MeldeTec.Tests
             foreach (string proc in Directory.GetDirectories("/proc"))
             {
                 int pid;
-                if (!int.TryParse(Path.GetFileName(proc), out pid) || pid == Process.GetCurrentProcess().Id)
+                if (!int.TryParse(Path.GetFileName(proc), out pid))
                     continue;
                 try
                 {
@@ -37,9 +37,7 @@ namespace MeldeTec.Tests
         public void LauncherStartsMeldeTecAndCloses()
         {
             string root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", ".."));
-            ProcessStartInfo info = new ProcessStartInfo("sh", Path.Combine(root, "start.sh") + " launcher");
-            info.UseShellExecute = false;
-            Process launcher = Process.Start(info);
+            Process launcher = Env.Run("sh", Path.Combine(root, "start.sh") + " launcher");
             int manager = 0;
             try
             {
