@@ -238,7 +238,7 @@ namespace MeldeTec
                     {
                         if (mode == DeviceMode.WindowsPrinter)
                         {
-                            if (dev.PrinterName != null && dev.Port == value)
+                            if (dev.PrinterName != null && dev.PortName == value)
                                 return true;
                         }
                         else if (mode == DeviceMode.VirtualDevice)
@@ -248,7 +248,7 @@ namespace MeldeTec
                         }
                         else if (mode == DeviceMode.AllPrinter)
                         {
-                            if (dev.PrinterName != null && dev.Port == value)
+                            if (dev.PrinterName != null && dev.PortName == value)
                                 return true;
                         }
                     }
@@ -816,12 +816,13 @@ namespace MeldeTec
                 dev.Install = true;
                 dev.PrinterName = wpnt.Name;
                 dev.PortName = wpnt.Port;
-                // TCPIP ports take their IP from the cached port list. Other ports link to USB
-                // hardware through the port name EnumQuanotraPrinter assigned.
+                // TCPIP ports take their IP from the cached port list, none when it holds no IP for
+                // the port. Other ports link to USB hardware through the port name
+                // EnumQuanotraPrinter assigned.
                 if (wpnt.Port.ToUpper().StartsWith("TCPIP"))
                 {
                     dev.Model = DeviceModel.NETPNT;
-                    dev.IP = System.Net.IPAddress.Parse(PortIP(wpnt.Port));
+                    System.Net.IPAddress.TryParse(PortIP(wpnt.Port), out dev.IP);
                     dev.IsNetPrinter = true;
                     dev.online = true;
                 }

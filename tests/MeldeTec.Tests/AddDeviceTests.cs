@@ -144,6 +144,7 @@ namespace MeldeTec.Tests
             bt.BTAddr.SetType(BTADDR.TYPE.BT);
             device.DeviceInfo.Add(bt);
             device.DeviceInfo.Add(new DeviceInfo { SerialNo = "SN1" });
+            device.DeviceInfo.Add(new DeviceInfo { Mode = DeviceMode.WindowsPrinter, PrinterName = "Quanotra Printer", PortName = "USB001" });
 
             Assert.True(device.IsPntDrvInstall(DeviceMode.WindowsPrinter, "127.0.0.5", null));
             Assert.False(device.IsPntDrvInstall(DeviceMode.VirtualDevice, "127.0.0.5", null));
@@ -155,6 +156,8 @@ namespace MeldeTec.Tests
             Assert.False(device.IsPntDrvInstall(DeviceMode.VirtualDevice, "BLE:11:22:33:44:55:66", null));
             Assert.True(device.IsPntDrvInstall(DeviceMode.VirtualDevice, null, "SN1"));
             Assert.False(device.IsPntDrvInstall(DeviceMode.VirtualDevice, null, "SN2"));
+            Assert.True(device.IsPntDrvInstall(DeviceMode.WindowsPrinter, null, "USB001"));
+            Assert.True(device.IsPntDrvInstall(DeviceMode.AllPrinter, null, "USB001"));
         }
 
         [Fact]

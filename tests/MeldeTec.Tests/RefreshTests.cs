@@ -78,12 +78,12 @@ namespace MeldeTec.Tests
         [Fact]
         public void WindowsPrintersTakeTheirPortsIpOrUsbHardware()
         {
-            Env.Write("printers", "Net\tTCPIP1\tQuanotra Printer", "Usb\tUSB001\tQuanotra Printer", "Gone\tUSB009\tQuanotra Printer");
+            Env.Write("printers", "Net\tTCPIP1\tQuanotra Printer", "Usb\tUSB001\tQuanotra Printer", "Gone\tUSB009\tQuanotra Printer", "NoPort\tTCPIP5\tQuanotra Printer");
             Env.Write("ports", "TCPIP1\t127.0.0.1\t9100");
             Env.Write("usb", Env.Usb("S1", "TS4A"));
             m_device.Refresh();
 
-            Assert.Equal(new[] { "Net NETPNT True 127.0.0.1", "Usb TS4A True ", "Gone UNKNOW False " },
+            Assert.Equal(new[] { "Net NETPNT True 127.0.0.1", "Usb TS4A True ", "Gone UNKNOW False ", "NoPort NETPNT True " },
                 m_device.DeviceInfo.Select(d => d.PrinterName + " " + d.Model + " " + d.online + " " + d.IP));
             Assert.Equal("127.0.0.1", DeviceClass.PortIP("TCPIP1"));
         }
