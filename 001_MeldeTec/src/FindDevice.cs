@@ -138,7 +138,7 @@ namespace MeldeTec
             if (m_mode == DeviceMode.LocalDevice)
                 return hd != null;
             else if (m_mode == DeviceMode.VirtualDevice)
-                return hd != null;
+                return m_Device.HardwareInfo.Find(x => "Usb:" + x.SerialNo == portname) != null;
             else
                 return hd != null;
         }
@@ -203,7 +203,7 @@ namespace MeldeTec
 				{
 					Debug.ShowLog("chk prot:"+hrd.PortName+" pnt:"+hrd.PrinterName);
 
-					if (!UsbPntExist(hrd.PortName))
+					if (!UsbPntExist(m_mode == DeviceMode.VirtualDevice ? "Usb:" + hrd.SerialNo : hrd.PortName))
 					{
 						DeviceModel dm = PrintModel.GetDeviceModelByModelName(hrd.Model);
 						
@@ -212,7 +212,7 @@ namespace MeldeTec
 						// plus the serial number rather than the port name.
 						if (m_mode == DeviceMode.VirtualDevice)
 							item += "Usb:" + hrd.SerialNo;
-						else if (m_mode == DeviceMode.WindowsPrinter || m_mode == DeviceMode.AllPrinter)
+						else
 							item += hrd.PortName;
 						m_lvPrinter.Items.Add(item ,dm.ToString());
 					}
@@ -311,29 +311,36 @@ namespace MeldeTec
                     // Buffer for the device name, 260 UTF-16 characters (520 bytes). It is freed
                     // after each scan.
                     IntPtr ptrName = Marshal.AllocHGlobal(260 * sizeof(char));
-                    // br is the "more results" flag from BthNextScan. A call that returns false
-                    // with br still true just moves on to the next result.
-                    while(br)
+                    try
                     {
-                        if(DeviceClass.BthNextScan(btAdd,out br, ptrName ))
+                        // br is the "more results" flag from BthNextScan. A call that returns false
+                        // with br still true just moves on to the next result.
+                        while(br)
                         {
-                            string strName = Marshal.PtrToStringUni(ptrName);
-                            string strAdd = "BT";
-                            for (int i = 0; i < 6; i++)
+                            if(DeviceClass.BthNextScan(btAdd,out br, ptrName ))
                             {
-                                // Bytes are read from index 5 down to 0 in lowercase hex. For
-                                // example {0x66,0x55,0x44,0x33,0x22,0x11} gives
-                                // "BT:11:22:33:44:55:66".
-                                strAdd += string.Format(":{0}",btAdd[5 - i].ToString("x2"));
+                                string strName = Marshal.PtrToStringUni(ptrName);
+                                string strAdd = "BT";
+                                for (int i = 0; i < 6; i++)
+                                {
+                                    // Bytes are read from index 5 down to 0 in lowercase hex. For
+                                    // example {0x66,0x55,0x44,0x33,0x22,0x11} gives
+                                    // "BT:11:22:33:44:55:66".
+                                    strAdd += string.Format(":{0}",btAdd[5 - i].ToString("x2"));
                                 
-                            }
+                                }
 
-                            FoundDevice(strName, strAdd);
+                                FoundDevice(strName, strAdd);
+                            }
                         }
                     }
-                    Marshal.FreeHGlobal(ptrName);
-                    // EndScan is paired only with a BeginScan that succeeded.
-                    DeviceClass.BthEndScan();
+                    finally
+                    {
+                        // Also when Close aborts the thread during the scan.
+                        Marshal.FreeHGlobal(ptrName);
+                        // EndScan is paired only with a BeginScan that succeeded.
+                        DeviceClass.BthEndScan();
+                    }
                 }
 
 
@@ -370,10 +377,21 @@ namespace MeldeTec
                         if (ip.AddressFamily == AddressFamily.InterNetwork)
                         {
                             UdpClient uc = new UdpClient();
+                            // A subnet's .255 is a broadcast address, which takes the broadcast
+                            // option.
+                            uc.EnableBroadcast = true;
                             byte[] ipbytes = ip.GetAddressBytes();
                             ipbytes[3] = 0xff;
                             IPEndPoint ipy = new IPEndPoint(new System.Net.IPAddress(ipbytes), m_port);
-                            uc.Send(m_QuanotraPnt, m_QuanotraPnt.Length, ipy);
+                            try
+                            {
+                                uc.Send(m_QuanotraPnt, m_QuanotraPnt.Length, ipy);
+                            }
+                            catch (SocketException)
+                            {
+                                // A failed send, such as while the network changes, skips this
+                                // address until the next round.
+                            }
                             uc.Close();
                         }
                     }

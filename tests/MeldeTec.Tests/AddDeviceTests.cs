@@ -98,6 +98,53 @@ namespace MeldeTec.Tests
         }
 
         [Fact]
+        public void UsbEventsKeepOneEntryForEachAttachedUsbDevice()
+        {
+            Env.Write("usb", Env.Usb("SN0001"));
+            MainWindowTests.UsbForm form = Env.Start<MainWindowTests.UsbForm>();
+            AddDeviceForm dialog = null;
+            string entry = "Quanotra PP7-C Printer\nUsb:SN0001";
+            Func<int, string[]> change = code =>
+            {
+                form.DeviceChange(code);
+                return Env.Find<ListView>(dialog).Items.Cast<ListViewItem>().Select(i => i.Text).ToArray();
+            };
+            string[] added = null, removedOther = null, unplugged = null;
+            Env.Drive(DialogResult.OK, () => Env.Click(form, UI.ButtonAddVirtualPrinter),
+                () => (dialog = Env.Open<AddDeviceForm>()) != null && Env.Select(dialog, entry),
+                () => { added = change(0x8000); removedOther = change(0x8004); return true; },
+                () => { Env.Write("usb"); unplugged = change(0x8004); dialog.Close(); return true; });
+
+            Assert.Equal(new[] { entry }, added);
+            Assert.Equal(new[] { entry }, removedOther);
+            Assert.Empty(unplugged);
+            form.Close();
+        }
+
+        [Fact]
+        public void ProbeReachesAPrinterOnASubnetBroadcastAddress()
+        {
+            // 127.0.0.255, where the probe goes, becomes the broadcast address of a subnet.
+            Env.Run("ip", "addr add 127.0.0.9/24 brd 127.0.0.255 dev lo").WaitForExit();
+            try
+            {
+                using (Env.NetPrinter("PP7C"))
+                {
+                    Form1 form = Env.Start();
+                    AddDeviceForm dialog = null;
+                    Env.Drive(DialogResult.OK, () => Env.Click(form, UI.ButtonAddWinPrinter),
+                        () => (dialog = Env.Open<AddDeviceForm>()) != null && Env.Select(dialog, "Quanotra PP7-C Printer\n127.0.0.1"),
+                        () => { dialog.Close(); return true; });
+                    form.Close();
+                }
+            }
+            finally
+            {
+                Env.Run("ip", "addr del 127.0.0.9/24 dev lo").WaitForExit();
+            }
+        }
+
+        [Fact]
         public void TypedIpIsInstalledOnlyWhenAPrinterAnswersThere()
         {
             Form1 form = Env.Start();
