@@ -38,8 +38,8 @@ int FreeLibrary(void *h)
 }
 
 /* Answers -1 (INVALID_HANDLE_VALUE) on failure; OPEN_EXISTING never creates the file. */
-intptr_t CreateFile(const char *name, uint32_t access, uint32_t share, uint32_t security,
-                    uint32_t disposition, uint32_t flags, int template_file)
+intptr_t CreateFile(const char *name, uint32_t access, uint32_t share, void *security,
+                    uint32_t disposition, uint32_t flags, void *template_file)
 {
     int mode = O_WRONLY;
     if (access & GENERIC_READ)
@@ -50,7 +50,7 @@ intptr_t CreateFile(const char *name, uint32_t access, uint32_t share, uint32_t 
     return fd;
 }
 
-int WriteFile(intptr_t h, const void *buf, int len, int *written, int overlapped)
+int WriteFile(intptr_t h, const void *buf, int len, int *written, void *overlapped)
 {
     ssize_t n = write((int)h, buf, (size_t)len);
     *written = n < 0 ? 0 : (int)n;
@@ -58,7 +58,7 @@ int WriteFile(intptr_t h, const void *buf, int len, int *written, int overlapped
 }
 
 /* A device that has nothing to say within a second fails the read, as a port timeout does. */
-int ReadFile(intptr_t h, void *buf, int len, int *done, int overlapped)
+int ReadFile(intptr_t h, void *buf, int len, int *done, void *overlapped)
 {
     struct pollfd p = { (int)h, POLLIN, 0 };
     *done = 0;
@@ -77,7 +77,7 @@ int CloseHandle(intptr_t h)
 }
 
 int DeviceIoControl(intptr_t h, int code, void *in, int insize, void *out, int outsize,
-                    int *returned, int overlapped)
+                    int *returned, void *overlapped)
 {
     *returned = 0;
     return 0;

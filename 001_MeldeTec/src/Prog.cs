@@ -34,13 +34,13 @@ namespace MeldeTec
         private bool isOpen = false;
 
 		[DllImport("kernel32.dll")]
-		public static extern bool WriteFile(IntPtr h_comm, byte[] text, int length, ref int length2, int overlap);
+		public static extern bool WriteFile(IntPtr h_comm, byte[] text, int length, ref int length2, IntPtr overlap);
 		[DllImport("kernel32.dll")]
-		public static extern bool ReadFile(IntPtr h_comm, byte[] text, int length, ref int length2, int overlap);
+		public static extern bool ReadFile(IntPtr h_comm, byte[] text, int length, ref int length2, IntPtr overlap);
 		[DllImport("kernel32.dll")]
-        public static extern bool DeviceIoControl(IntPtr h_comm, int code, byte[] inBuf, int InBufSize, byte[] outBuf, int outBufSize, ref int BytesReturned, int overlap);
+        public static extern bool DeviceIoControl(IntPtr h_comm, int code, byte[] inBuf, int InBufSize, byte[] outBuf, int outBufSize, ref int BytesReturned, IntPtr overlap);
         [DllImport("kernel32.dll")]
-		public static extern IntPtr CreateFile(string FileName, uint DesiredAccess, uint ShareMode, uint SecurityAttributes, uint CreationDisposition, uint FlagsAndAttributes, int hTemplateFile);
+		public static extern IntPtr CreateFile(string FileName, uint DesiredAccess, uint ShareMode, IntPtr SecurityAttributes, uint CreationDisposition, uint FlagsAndAttributes, IntPtr hTemplateFile);
 		[DllImport("kernel32.dll")]
 		public static extern bool CloseHandle(IntPtr h_comm);
         [DllImport("kernel32.dll")]
@@ -87,7 +87,7 @@ namespace MeldeTec
             // Reset first so the caller sees 0 if the call fails before reporting a count.
             rsize = 0;
             return DeviceIoControl(m_Handle, code, inbuf, insize, obuf, osize,
-                ref rsize, 0);
+                ref rsize, IntPtr.Zero);
         }
 
         /// <summary>
@@ -100,8 +100,8 @@ namespace MeldeTec
         {
             // Share mode 0 asks for exclusive access, so a second open of the same device fails
             // while this handle is held. OPEN_EXISTING never creates the target.
-            m_Handle = CreateFile(DeviceName, DeviceMode, 0, 0, 
-				WINAPI.OPEN_EXISTING, 0, 0);
+            m_Handle = CreateFile(DeviceName, DeviceMode, 0, IntPtr.Zero, 
+				WINAPI.OPEN_EXISTING, 0, IntPtr.Zero);
 
             // CreateFile reports failure as INVALID_HANDLE_VALUE (-1), not as zero.
             isOpen = (m_Handle != (IntPtr)WINAPI.INVALID_HANDLE_VALUE);
@@ -137,7 +137,7 @@ namespace MeldeTec
 		public bool Write(byte[] buf, int size)
 		{
 			int osize = 0;
-			return WriteFile(m_Handle, buf, (int)size, ref osize, 0);
+			return WriteFile(m_Handle, buf, (int)size, ref osize, IntPtr.Zero);
 		}
 
         /// <summary>
@@ -151,7 +151,7 @@ namespace MeldeTec
 			int osize = 0;
 			// The success flag is ignored; the caller gets only the byte count, 0 when nothing was
 			// read.
-			ReadFile(m_Handle, buf, size, ref osize, 0);
+			ReadFile(m_Handle, buf, size, ref osize, IntPtr.Zero);
 			return osize;
 		}
 
@@ -166,7 +166,7 @@ namespace MeldeTec
             // Returns an int so every byte value 0..255 stays distinct from the -1 error.
             byte[] buf = new byte[1];
             int osize = 0;
-            if (ReadFile(m_Handle, buf, 1, ref osize, 0))
+            if (ReadFile(m_Handle, buf, 1, ref osize, IntPtr.Zero))
                 return buf[0];
 
             return -1;
