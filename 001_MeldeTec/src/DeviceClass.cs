@@ -630,10 +630,10 @@ namespace MeldeTec
         {
             if (m_lib != IntPtr.Zero)
             {
-                Deinit();
-                DeinitBth();
                 if (m_BLE != null)
                     m_BLE.UnloadDll();
+                DeinitBth();
+                Deinit();
                 FreeLibrary(m_lib);
             }
         }

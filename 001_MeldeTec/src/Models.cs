@@ -215,6 +215,7 @@ namespace MeldeTec
             {
                 g.DrawImage(img, new System.Drawing.Rectangle(0, 0, img.Width, img.Height), 0, 0, img.Width, img.Height, GraphicsUnit.Pixel, imgAttributes);
             }
+            imgAttributes.Dispose();
 
             return result;
         }

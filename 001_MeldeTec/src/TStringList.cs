@@ -18,8 +18,8 @@ namespace MeldeTec
 
 		public void SaveToFile(string fn)
 		{
-			// Writes only after Dirty() or a failed load; Add and other list edits leave the flag
-			// unset, so callers must call Dirty() or nothing is saved.
+			// Writes only after Dirty() or the load of a missing file; Add and other list edits leave
+			// the flag unset, so callers must call Dirty() or nothing is saved.
 			if (m_Dirty)
 			{
 				using (StreamWriter sw = new StreamWriter(fn,false,Encoding.UTF8))
@@ -51,13 +51,15 @@ namespace MeldeTec
 				}
 				catch
 				{
-					// An unreadable or missing file marks the list dirty, so the next SaveToFile
-					// creates or rewrites it.
-					m_Dirty = true;
+					// A read error leaves the list empty and clean and reaches the caller, so that
+					// no save overwrites the file with part of it.
+					this.Clear();
+					throw;
 				}
 			}
 			else
 			{
+				// A missing file marks the list dirty, so the next SaveToFile creates it.
 				m_Dirty = true;
 			}
 		}

@@ -129,6 +129,7 @@ namespace MeldeTec
             DrawString("====== " + UI.PntTest_Start + " ======\r\n", m_Font24, TextAlignment.Center);
             m_y += 5;
             m_gr.DrawImage(bm, new Rectangle((m_width - logoWidth)/2, (int)m_y, logoWidth, logoHeight), new Rectangle(0, 0, logoWidth, logoHeight), GraphicsUnit.Pixel);
+            bm.Dispose();
             // Resets m_y from the top of the page, not from the logo: a 100-dot logo puts the
             // title at 212 whatever the header height.
             m_y =  (int)(logoHeight*2) + 12;
