@@ -274,7 +274,9 @@ namespace MeldeTec
         private void PrintTestPage(VirtualPrinter pnt)
         {
             ushort width, height;
-            byte[] logo = pnt.BitmapToByteArray(Resources.quanotra, out width, out height);
+            byte[] logo;
+            using (Bitmap bitmap = Resources.quanotra)
+                logo = pnt.BitmapToByteArray(bitmap, out width, out height);
             pnt.InitPrinter();
             pnt.PrintESC1Byte('a', 1);
             pnt.PrintGS2Byte('v', (byte)'0', 0);
