@@ -5,7 +5,7 @@ set -e
 root=$(cd "$(dirname "$0")" && pwd)
 cd "$root"
 export DOTNET_CLI_TELEMETRY_OPTOUT=1 DOTNET_NOLOGO=1
-dotnet build -nologo -v q 002_Install/Install.csproj
+dotnet build -nologo -v q Install/Install.csproj
 dotnet build -nologo -v q tests/MeldeTec.Tests/MeldeTec.Tests.csproj
 run=$(mktemp -d)
 export VPRINTTOOLS_STATE="$run/state" MONO_REGISTRY_PATH="$run/registry" MONO_IOMAP=all
