@@ -521,7 +521,7 @@ namespace MeldeTec
             string infile = m_WinPntDrvPath + "\\Quanotra";
             // m_DrvInstallPath ends in "\3\" after LoadDll, so the file lands in that subfolder
             // and overwrites any earlier copy.
-            string oufile = m_DrvInstallPath + "Quanotra.gpd";
+            string outfile = m_DrvInstallPath + "Quanotra.gpd";
             int opFormID = 2;
             if (model.Model == DeviceModel.LP23)
             {
@@ -539,7 +539,7 @@ namespace MeldeTec
             infile += ".gpd";
             using (StreamReader sr = File.OpenText(infile))
             {
-                using (StreamWriter w = new StreamWriter(oufile))
+                using (StreamWriter w = new StreamWriter(outfile))
                 {
                     string s;
                     // 0 means before the PaperSize feature, 1 means inside it waiting for its

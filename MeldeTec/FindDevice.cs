@@ -225,8 +225,8 @@ namespace MeldeTec
         {
             if (m_lvPrinter.InvokeRequired)
             {
-                SAFECALLBACK SafeRemove = new SAFECALLBACK(SafeUsbAdded);
-                m_lvPrinter.Invoke(SafeRemove);
+                SAFECALLBACK SafeAdd = new SAFECALLBACK(SafeUsbAdded);
+                m_lvPrinter.Invoke(SafeAdd);
             }
             else
             {
@@ -382,10 +382,10 @@ namespace MeldeTec
                             uc.EnableBroadcast = true;
                             byte[] ipbytes = ip.GetAddressBytes();
                             ipbytes[3] = 0xff;
-                            IPEndPoint ipy = new IPEndPoint(new System.Net.IPAddress(ipbytes), m_port);
+                            IPEndPoint endPoint = new IPEndPoint(new System.Net.IPAddress(ipbytes), m_port);
                             try
                             {
-                                uc.Send(m_QuanotraPnt, m_QuanotraPnt.Length, ipy);
+                                uc.Send(m_QuanotraPnt, m_QuanotraPnt.Length, endPoint);
                             }
                             catch (SocketException)
                             {
@@ -454,8 +454,8 @@ namespace MeldeTec
             // In probe-only mode there is no list, and the body runs on the caller's thread.
             if (m_lvPrinter != null && m_lvPrinter.InvokeRequired)
             {
-                FOUNDDEVICECALLBACK ford = new FOUNDDEVICECALLBACK(FoundDevice);
-                m_lvPrinter.Invoke(ford, new object[] { model, ip });
+                FOUNDDEVICECALLBACK callback = new FOUNDDEVICECALLBACK(FoundDevice);
+                m_lvPrinter.Invoke(callback, new object[] { model, ip });
             }
             else
             {

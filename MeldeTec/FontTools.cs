@@ -40,7 +40,7 @@ namespace MeldeTec
 			return tm;
 		}
 
-		public static bool IsMonoSpacleFont(Graphics gr, string fn)
+		public static bool IsMonoSpaceFont(Graphics gr, string fn)
 		{
 			
 			bool b = false;

@@ -30,7 +30,7 @@ namespace MeldeTec
         {
             get { return m_Handle; }
         }
-        private uint DeviceMode;
+        private uint DesiredAccess;
         private bool isOpen = false;
 
 		[DllImport("kernel32.dll")]
@@ -53,7 +53,7 @@ namespace MeldeTec
         public Device(string name)
         {
             DeviceName = name;
-			DeviceMode = WINAPI.GENERIC_READ | WINAPI.GENERIC_WRITE;
+			DesiredAccess = WINAPI.GENERIC_READ | WINAPI.GENERIC_WRITE;
         }
 
         /// <summary>
@@ -100,7 +100,7 @@ namespace MeldeTec
         {
             // Share mode 0 asks for exclusive access, so a second open of the same device fails
             // while this handle is held. OPEN_EXISTING never creates the target.
-            m_Handle = CreateFile(DeviceName, DeviceMode, 0, IntPtr.Zero, 
+            m_Handle = CreateFile(DeviceName, DesiredAccess, 0, IntPtr.Zero, 
 				WINAPI.OPEN_EXISTING, 0, IntPtr.Zero);
 
             // CreateFile reports failure as INVALID_HANDLE_VALUE (-1), not as zero.
@@ -318,8 +318,8 @@ namespace MeldeTec
                 bool exe64 = (IntPtr.Size == 8);
                 // The path is relative to the current directory and is chosen by process bitness,
                 // since a 32-bit process cannot load a 64-bit module or the reverse.
-                string exe = @"..\x" + (exe64 ? @"64\" : @"86\") + m_name;
-                m_lib = LoadLibrary(exe);
+                string path = @"..\x" + (exe64 ? @"64\" : @"86\") + m_name;
+                m_lib = LoadLibrary(path);
                 ok = (m_lib != IntPtr.Zero);
             }
             return ok;

@@ -225,20 +225,20 @@ namespace MeldeTec
 
                     for (int y = 0; y < bmp.Height; y++)
                     {
-                        int color_g = 0;
+                        int dotCount = 0;
                         byte temp = 0;
                         int dp = y * bmpData.Stride;
 
                         for (int x = 0; x < bmp.Width; x++)
                         {
                             // 1. 轉成 16 bitsmap 色碼 (RGB565 from the B, G, R bytes of the pixel)
-                            ushort bitmap = (ushort)(((data[dp + 2] >> 3) << 11) | ((data[dp + 1] >> 2) << 5) | (data[dp] >> 3));
+                            ushort rgb565 = (ushort)(((data[dp + 2] >> 3) << 11) | ((data[dp + 1] >> 2) << 5) | (data[dp] >> 3));
                             dp += 4;
 
                             // 2. 取出 RGB 數值
-                            int R = (bitmap >> 11) & 31;
-                            int G = (bitmap >> 6) & 31;
-                            int B = (bitmap >> 0) & 31;
+                            int R = (rgb565 >> 11) & 31;
+                            int G = (rgb565 >> 6) & 31;
+                            int B = (rgb565 >> 0) & 31;
 
                             // 3. 請將顏色反轉
                             temp <<= 1;
@@ -249,10 +249,10 @@ namespace MeldeTec
                                 temp++;
 
                             // 每 8 個點，設定一個 BYTE 值
-                            if (++color_g == 8)
+                            if (++dotCount == 8)
                             {
                                 rasterBitmap[rasCount++] = (byte)~temp;
-                                color_g = 0;
+                                dotCount = 0;
                                 temp = 0;
                             }
                         }
