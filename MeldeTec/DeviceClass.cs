@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.IO;
-using System.Security.Cryptography;
-using System.Security.Policy;
 using Microsoft.Win32;
 using System.Reflection;
 using System.Drawing;

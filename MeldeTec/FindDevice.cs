@@ -382,7 +382,7 @@ namespace MeldeTec
                             uc.EnableBroadcast = true;
                             byte[] ipbytes = ip.GetAddressBytes();
                             ipbytes[3] = 0xff;
-                            IPEndPoint endPoint = new IPEndPoint(new System.Net.IPAddress(ipbytes), m_port);
+                            IPEndPoint endPoint = new IPEndPoint(new IPAddress(ipbytes), m_port);
                             try
                             {
                                 uc.Send(m_QuanotraPnt, m_QuanotraPnt.Length, endPoint);
@@ -396,7 +396,7 @@ namespace MeldeTec
                         }
                     }
                 }
-                System.Threading.Thread.Sleep(3000);
+                Thread.Sleep(3000);
             }
         }
 

@@ -81,10 +81,7 @@ namespace MeldeTec
 					// without any notice.
 					File.Copy(fi.FullName,destFullName);
 				}
-				catch(Exception e)
-				{	
-					string msg = e.Message;
-				}
+				catch {}
 			}
 		}
 	}

@@ -2,6 +2,7 @@ using System;
 using System.Windows.Forms;
 using MeldeTec.Properties;
 using System.Drawing;
+using System.Drawing.Imaging;
 
 namespace MeldeTec
 {
@@ -193,7 +194,7 @@ namespace MeldeTec
             // opaque pixel with alpha 255 comes out at about 127, half see-through, with its
             // colour unchanged.
             float transparency = 0.50f;
-            System.Drawing.Imaging.ColorMatrix colormatrix = new System.Drawing.Imaging.ColorMatrix(new float[][]
+            ColorMatrix colormatrix = new ColorMatrix(new float[][]
                                  {new float[]{1, 0, 0, 0, 0}, 
                                   new float[]{0, 1, 0, 0, 0}, 
                                   new float[]{0, 0, 1, 0, 0}, 
@@ -203,17 +204,17 @@ namespace MeldeTec
                                  }
                                 );
 
-            System.Drawing.Imaging.ImageAttributes imgAttributes = new System.Drawing.Imaging.ImageAttributes();
+            ImageAttributes imgAttributes = new ImageAttributes();
             // ColorAdjustType.Bitmap applies the matrix when an image is drawn with these
             // attributes.
-            imgAttributes.SetColorMatrix(colormatrix, System.Drawing.Imaging.ColorMatrixFlag.Default, System.Drawing.Imaging.ColorAdjustType.Bitmap);
+            imgAttributes.SetColorMatrix(colormatrix, ColorMatrixFlag.Default, ColorAdjustType.Bitmap);
             
             // new Bitmap(w, h) is 32bpp ARGB, so the halved alpha is kept. Drawing into the same
             // size rectangle copies pixel for pixel with no scaling.
             Bitmap result = new Bitmap(img.Width, img.Height);
             using (Graphics g = Graphics.FromImage(result))
             {
-                g.DrawImage(img, new System.Drawing.Rectangle(0, 0, img.Width, img.Height), 0, 0, img.Width, img.Height, GraphicsUnit.Pixel, imgAttributes);
+                g.DrawImage(img, new Rectangle(0, 0, img.Width, img.Height), 0, 0, img.Width, img.Height, GraphicsUnit.Pixel, imgAttributes);
             }
             imgAttributes.Dispose();
 

@@ -137,7 +137,7 @@ namespace MeldeTec
 		public bool Write(byte[] buf, int size)
 		{
 			int osize = 0;
-			return WriteFile(m_Handle, buf, (int)size, ref osize, IntPtr.Zero);
+			return WriteFile(m_Handle, buf, size, ref osize, IntPtr.Zero);
 		}
 
         /// <summary>

@@ -167,8 +167,6 @@ namespace MeldeTec
         /// </summary>
         private Bitmap BitmapFromImg(Image img)
         {
-            Bitmap bmp = null;
-
             uint w = Model.PrintWidth;
             int imgW = (img.Width + 7) & ~7;
             int imgH = img.Height;
@@ -176,7 +174,7 @@ namespace MeldeTec
             int h = imgH + pad;
 
             // 32 bits a pixel: Mono's GDI+ cannot draw on a 16-bit RGB565 bitmap.
-            bmp = new Bitmap((int)w, h, PixelFormat.Format32bppRgb);
+            Bitmap bmp = new Bitmap((int)w, h, PixelFormat.Format32bppRgb);
             int leftPad = ((int)w - imgW) / 2;
 
             using (Graphics g = Graphics.FromImage(bmp))
@@ -402,7 +400,7 @@ namespace MeldeTec
 
         public void QRCode(byte func, byte mode)
         {
-            QRCode(func, mode, (byte)0, 0, null);
+            QRCode(func, mode, 0, 0, null);
         }
 
         public void QRCode(byte func, byte mode, byte version)

@@ -132,7 +132,7 @@ namespace MeldeTec
             bm.Dispose();
             // Resets m_y from the top of the page, not from the logo: a 100-dot logo puts the
             // title at 212 whatever the header height.
-            m_y =  (int)(logoHeight*2) + 12;
+            m_y = logoHeight*2 + 12;
             DrawString(UI.WpntTest_Title, m_Font32, TextAlignment.Center);
             DrawString(UI.WpntTest_Date + DateTime.Now.ToString(), m_Font24, TextAlignment.Left);
             DrawString(UI.WpntTest_Name + m_info.PrinterName, m_Font24, TextAlignment.Left);
