@@ -102,7 +102,7 @@ namespace MeldeTec
 			{
 				m_thd.Abort();
 				// Waits at most 1000 ms for the thread to end.
-				m_thd.Join(MAX_MSG_COUNT);
+				m_thd.Join(1000);
 			}
 
 			// Clear handle

@@ -513,7 +513,7 @@ namespace MeldeTec
         public void InstallOK()
         {
             MessageBox.Show(
-                UI.AutoInstallForm_InstallOK + "\nVersion:1.0.0.13",
+                UI.AutoInstallForm_InstallOK + "\nVersion:" + UI.WinPntDrvVersion,
                 UI.MessageInformation,
                 MessageBoxButtons.OK,
                 MessageBoxIcon.Information);
